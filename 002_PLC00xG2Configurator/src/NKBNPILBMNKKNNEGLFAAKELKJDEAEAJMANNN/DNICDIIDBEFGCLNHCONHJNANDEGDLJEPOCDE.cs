@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PLC00xG2_Configurator.Models;
+using ZennoRix.Devices;
+
+namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
+{
+  internal sealed class DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE
+  {
+    /// <summary>
+    /// One instance per process, created on first access. Lazy's default mode makes that first
+    /// creation thread-safe.
+    /// </summary>
+    private static readonly Lazy<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE> instance = new Lazy<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE>((Func<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE>) (() => new DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE()));
+    private EventHandler<TEventArgs<DevDescr>> deviceConnected;
+    private EventHandler<TEventArgs<DevDescr>> deviceDisconnected;
+    private EventHandler<TEventArgs<ControlAction>> controlActionUpdated;
+    private EventHandler<TEventArgs<ControlAction>> controlActionDone;
+    private bool isStarted;
+    private object portWatcher;
+    private List<UARTDevDescr> devices;
+
+    public static DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE KBLMMEDIFIHELEJMOIOCLPIHHMOPLBIEMHOD() => DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE.instance.Value;
+
+    private DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE()
+    {
+    }
+
+    /// <summary>
+    /// Thread-safe add in the same form the compiler generates for a field-like event. The
+    /// compare-exchange loop retries until no other thread has swapped the list in between, so no
+    /// concurrent subscription is lost. The three methods below follow the same pattern.
+    /// </summary>
+    public void LIJEKCJDFBOGAEHJGBENOJJGOBLIGINBAMLP(EventHandler<TEventArgs<DevDescr>> value)
+    {
+      EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceConnected;
+      EventHandler<TEventArgs<DevDescr>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceConnected, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    public void DAHAHOAECJPBNDNEAELJOCGJILMHEHHFGGAM(EventHandler<TEventArgs<DevDescr>> value)
+    {
+      EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceConnected;
+      EventHandler<TEventArgs<DevDescr>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceConnected, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    private void RaiseDeviceConnected(DevDescr d)
+    {
+      // The handler field is read twice, once in the check and once in the call. If another thread
+      // removes the last handler between the two reads, the call gets null.
+      if (this.deviceConnected == null)
+        return;
+      this.deviceConnected((object) this, new TEventArgs<DevDescr>(d));
+    }
+
+    public void FOGOBNGJEGICJMNGAFLBCCLFCCINLDLBEGKO(EventHandler<TEventArgs<DevDescr>> value)
+    {
+      EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceDisconnected;
+      EventHandler<TEventArgs<DevDescr>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceDisconnected, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    public void FNAHCGNCHBIIAKOICGICMGEDEDJJMKLIGELI(EventHandler<TEventArgs<DevDescr>> value)
+    {
+      EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceDisconnected;
+      EventHandler<TEventArgs<DevDescr>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceDisconnected, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    private void RaiseDeviceDisconnected(DevDescr d)
+    {
+      if (this.deviceDisconnected == null)
+        return;
+      this.deviceDisconnected((object) this, new TEventArgs<DevDescr>(d));
+    }
+
+    public void BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(EventHandler<TEventArgs<ControlAction>> value)
+    {
+      EventHandler<TEventArgs<ControlAction>> eventHandler = this.controlActionUpdated;
+      EventHandler<TEventArgs<ControlAction>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<ControlAction>>>(ref this.controlActionUpdated, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    public void JCPGBGGEIDMOGJMCNJNGMHODILJCNOOPGHHP(EventHandler<TEventArgs<ControlAction>> value)
+    {
+      EventHandler<TEventArgs<ControlAction>> eventHandler = this.controlActionUpdated;
+      EventHandler<TEventArgs<ControlAction>> comparand;
+      do
+      {
+        comparand = eventHandler;
+        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<ControlAction>>>(ref this.controlActionUpdated, eventHandler2, comparand);
+      }
+      while (eventHandler != comparand);
+    }
+
+    private void RaiseControlActionUpdated(ControlAction d)
+    {
+      if (this.controlActionUpdated == null)
+        return;
+      this.controlActionUpdated((object) this, new TEventArgs<ControlAction>(d));
+    }
+
+    public EventHandler<TEventArgs<ControlAction>> KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA() => this.controlActionDone;
+
+    private void SetControlActionDone(EventHandler<TEventArgs<ControlAction>> value) => this.controlActionDone = value;
+
+    private void HandleControlActionDone(
+      object d,
+      TEventArgs<ControlAction> e)
+    {
+      // Commands that finish after the watcher is gone, or that come with null args, are dropped
+      // instead of being sent to a closed port.
+      if (e == null || this.portWatcher == null)
+        return;
+      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).HFIBODNCBMJHBHIMEDJIIAAHBCEMCPJOFABC(e.Data.SData);
+    }
+
+    private void HandleDeviceArrived(object d, TEventArgs<DevDescr> e)
+    {
+      UARTDevDescr data;
+      // The type check skips descriptors that are not UART ones. Contains avoids adding the same
+      // device twice when the watcher reports it again; it uses UARTDevDescr equality, which may
+      // be reference equality.
+      if ((data = e.Data as UARTDevDescr) == null || this.devices.Contains(data))
+        return;
+      this.devices.Add(data);
+      JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8268), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Debug, "");
+      this.RaiseDeviceConnected(data);
+    }
+
+    private void HandleDeviceRemoved(object d, TEventArgs<string> e)
+    {
+      if (this.devices == null)
+        return;
+      // Ports are matched by exact, case-sensitive string equality with the name the watcher
+      // reports. If more than one entry shared a port, only the first would be removed.
+      UARTDevDescr data = this.devices.FirstOrDefault<UARTDevDescr>((Func<UARTDevDescr, bool>) (device => device.PortName.Equals(e.Data)));
+      if (data == null)
+        return;
+      // Subscribers are told before the entry is removed, so a handler can still find the device
+      // in the list while it reacts.
+      this.RaiseDeviceDisconnected(data);
+      this.devices.Remove(data);
+      JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8338), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Debug, "");
+    }
+
+    /// <summary>
+    /// Every text line received from the port becomes a ControlAction and is passed straight to the
+    /// update subscribers.
+    /// </summary>
+    private void HandleDataReceived(object d, TEventArgs<string> e) => this.RaiseControlActionUpdated(new ControlAction(e.Data));
+
+    /// <summary>
+    /// Starts watching ports and may run only once per process; a second call throws. The device
+    /// list is created here, so device events that arrive before this call reach
+    /// HandleDeviceArrived with a null list.
+    /// </summary>
+    public void MPOGNMGEDAGGMLEAPGHLHJBOAPHACJOHPJLP()
+    {
+      if (this.isStarted)
+        throw new InvalidOperationException(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8404));
+      this.portWatcher = (object) new ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB();
+      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).BPMEBLAKPKANHJJJDOJAPLFGGFCILCMGBJFA(new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived));
+      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).CKOLLODBHMGKJGCIEJPPCIMPLLKFENALJMGD(new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved));
+      this.SetControlActionDone(new EventHandler<TEventArgs<ControlAction>>(this.HandleControlActionDone));
+      // The list is created after the watcher handlers are attached. An arrival raised
+      // synchronously during setup would still see the list as null.
+      this.devices = new List<UARTDevDescr>();
+      this.isStarted = true;
+    }
+
+    public void GJBDFKFOBGCDMHEFOPGJCIHCPMMMCMPAMBKH() => ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).IJFIBEJBPBEFFIDIHHNJMOJLHPPOADLKNJHJ();
+
+    public void ABGCJEAMHAFPLEKKAILGHKKGOPBMAAGOPBDD(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.EACAKNEHDKCHOGJNEOPKKHMEGCEFHILPMELN d)
+    {
+      if (d == null)
+        return;
+      // Wires the stored done handler to the given source. If start has not run yet, the getter
+      // returns null and nothing is attached. Detaching through line 191 uses the same stored
+      // delegate, so it removes the one added here.
+      d.ControlActionDone += this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
+    }
+
+    public void KBOOKNPOFBDHNEABBKCPHNIBCKJPNDFCOOLJ(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.EACAKNEHDKCHOGJNEOPKKHMEGCEFHILPMELN d)
+    {
+      if (d == null)
+        return;
+      d.ControlActionDone -= this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
+    }
+
+    public void OBNNBBLLHMGBMAEBKPGOJJLPOLICJEGHJDHF(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.KDHICIGOOMKLOJMMECONICAFGHDBMJLAPCCL d)
+    {
+      if (d == null)
+        return;
+      this.BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(d.ControlActionUpdatedEventHandler);
+    }
+
+    public void DFNCKCBKIHAFFDIFPLJDFMKGPIANMBECBOGC(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.KDHICIGOOMKLOJMMECONICAFGHDBMJLAPCCL d)
+    {
+      if (d == null)
+        return;
+      this.JCPGBGGEIDMOGJMCNJNGMHODILJCNOOPGHHP(d.ControlActionUpdatedEventHandler);
+    }
+
+    public bool NNAOCOAPLBLMGCFIDKIDJEABNDNBPFCILBNP(UARTDevDescr d)
+    {
+      bool flag;
+      if (d != null)
+      {
+        // A failed connect leaves the data handler unattached, so no ControlAction updates are
+        // raised for a device that never opened. A null device returns false without touching the
+        // port.
+        flag = ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Connect(d.PortName);
+        if (flag)
+        {
+          ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
+          ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).CDMHLCNNDNOEAMPNGAFMOIEKFELDELIDFHND(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
+        }
+      }
+      else
+        flag = false;
+      return flag;
+    }
+
+    public void CFNDGILJPNHLKAJJFOCMKKJEPFBEOHHGHPAL()
+    {
+      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
+      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Disconnect();
+    }
+
+    /// <summary>
+    /// Exit handler with the (sender, EventArgs) shape, so it can be wired straight to a window or
+    /// application event. It tears down the watcher first, then shuts the application down. If the
+    /// shutdown throws, the error is logged and the process is killed, so exit still happens.
+    /// </summary>
+    public void DAGNJLOMLFKOHFEKEEDHKDNHCLJOAOLMMNGB(object d, EventArgs e)
+    {
+      if (this.portWatcher != null)
+      {
+        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).GLIIFNKOOOAMKIFFAEHPHHFMNOOEJEBLAFIJ();
+        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Disconnect();
+        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
+        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).AOAENOPOJJNKPMMGPDHNFDNCNCMLIOGOIBIE(new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived));
+        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).PFPICBAJDIOIGCKKEONOIOLNDKBMPCLDKGLG(new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved));
+        // Clearing the field makes a second call skip the teardown. It also makes
+        // HandleControlActionDone ignore commands that arrive after exit. Calls through line 178,
+        // 213 or 226 after this point would fail on the cast of null.
+        this.portWatcher = (object) null;
+      }
+      try
+      {
+        JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(392), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Info, "");
+        System.Windows.Application.Current.Shutdown();
+      }
+      catch (Exception ex)
+      {
+        JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.HCIKCBMJOJCLGGLAGGPOODAPMLNHJFHCFGMO(ex, JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Error, "");
+        // Last resort when a normal WPF shutdown fails. No finalizers or exit handlers run after a
+        // kill, which is why the port teardown comes before the try.
+        System.Diagnostics.Process.GetCurrentProcess().Kill();
+      }
+    }
+  }
+}
