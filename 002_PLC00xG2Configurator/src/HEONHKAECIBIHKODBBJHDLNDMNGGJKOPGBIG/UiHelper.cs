@@ -12,7 +12,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
     {
 	    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	    public static void RunInBackground(
-		    object action,
+		    Action action,
 		    object lockObject = null)
 	    {
 		    UiHelper.BackgroundInvocation o = new UiHelper.BackgroundInvocation();
@@ -25,7 +25,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 
 	    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	    public static void RunOnUiThread(
-		    object action,
+		    Action action,
 		    object lockObject = null)
 	    {
 		    UiHelper.DispatcherInvocation o = new UiHelper.DispatcherInvocation();
@@ -166,7 +166,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 		    }
 		    // The search climbs through ContentControl ancestors until one has a FrameworkElement
 		    // set in this property. If none does, focused is false.
-		    FrameworkElement frameworkElement = contentControl.GetValue(DOINKHBDJPDCHDBFIAPLLOCNKCFGCEIJAGFL.NINLONPCBEKAOHMKBJNDKBCPJCKGNOJFDPMN) as FrameworkElement;
+		    FrameworkElement frameworkElement = contentControl.GetValue(PLC00xG2_Configurator.Infrastructure.Attachable_Properties.FocusedElementProperty) as FrameworkElement;
 		    if (frameworkElement == null)
 		    {
 			    UiHelper.FocusPreferredElement(contentControl, out focused);
@@ -189,7 +189,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 		    }
 		    // This works like FocusPreferredElement but reads DefaultFocusedElementProperty.
 		    // focused is true as soon as Focus is called, whatever Focus returned.
-		    FrameworkElement frameworkElement = contentControl.GetValue(DOINKHBDJPDCHDBFIAPLLOCNKCFGCEIJAGFL.DefaultFocusedElementProperty) as FrameworkElement;
+		    FrameworkElement frameworkElement = contentControl.GetValue(PLC00xG2_Configurator.Infrastructure.Attachable_Properties.DefaultFocusedElementProperty) as FrameworkElement;
 		    if (frameworkElement == null)
 		    {
 			    UiHelper.FocusDefaultElement(contentControl, out focused);
@@ -202,7 +202,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 	    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	    public UiHelper()
 	    {
-		    GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.MEAGMNPKICGLGDAGAKFBJHOLICPKBANALFEJ();
+		    StartupSupport.StartupStub.Initialize();
 		    mc(this);
 	    }
 
@@ -215,7 +215,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 		    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		    public BackgroundInvocation()
 		    {
-			    GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.MEAGMNPKICGLGDAGAKFBJHOLICPKBANALFEJ();
+			    StartupSupport.StartupStub.Initialize();
 		    }
 
 		    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -244,7 +244,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 		    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		    public DispatcherInvocation()
 		    {
-			    GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.MEAGMNPKICGLGDAGAKFBJHOLICPKBANALFEJ();
+			    StartupSupport.StartupStub.Initialize();
 		    }
 
 		    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -9,6 +9,7 @@ using PLC00xG2_Configurator.Logging;
 using PLC00xG2_Configurator.Messaging;
 using PLC00xG2_Configurator.View;
 using PLC00xG2_Configurator.ViewModel;
+using PlcConfigurator;
 
 namespace PLC00xG2_Configurator
 {
@@ -25,7 +26,7 @@ namespace PLC00xG2_Configurator
             // Subscribed in the constructor, before logging is set up, so errors raised during
             // startup are also seen.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-            AppLog.Initialize();
+            Beldalio_LogManager.Configure();
         }
 
         void Application_Startup(object d, StartupEventArgs e)
@@ -34,17 +35,17 @@ namespace PLC00xG2_Configurator
             // marshal back to this dispatcher.
             DispatcherHelper.Initialize();
 
-            AppLog.Write("       LOG START         ", AppLog.LogLevel.Info);
+            Beldalio_LogManager.Log("       LOG START         ", Beldalio_LogManager.log_level.log_info);
 
-            AppLog.Write("PLC00x Configuration Software " + Assembly.GetExecutingAssembly().GetName().Version, AppLog.LogLevel.Info);
+            Beldalio_LogManager.Log("PLC00x Configuration Software " + Assembly.GetExecutingAssembly().GetName().Version, Beldalio_LogManager.log_level.log_info);
 
-            AppLog.Write("Current culture: " + Thread.CurrentThread.CurrentUICulture, AppLog.LogLevel.Info);
+            Beldalio_LogManager.Log("Current culture: " + Thread.CurrentThread.CurrentUICulture, Beldalio_LogManager.log_level.log_info);
 
             messageBroadcastManager = SimpleIoc.Default.GetInstance<MessageBroadcastManager>();
             // Passes the UI culture logged above, so broadcast messages follow the same culture.
             messageBroadcastManager.SetCulture(Thread.CurrentThread.CurrentUICulture);
             
-            AppLog.Write("Initializing CoreStartedEventHandler", AppLog.LogLevel.Info);
+            Beldalio_LogManager.Log("Initializing CoreStartedEventHandler", Beldalio_LogManager.log_level.log_info);
             System.Threading.ManualResetEvent coreStartedEvent = new System.Threading.ManualResetEvent(false);
 
             System.Threading.Thread trd = new System.Threading.Thread(
@@ -60,7 +61,7 @@ namespace PLC00xG2_Configurator
             // set and this wait never returns.
             coreStartedEvent.WaitOne();
 
-            AppLog.Write("Core started", AppLog.LogLevel.Info);
+            Beldalio_LogManager.Log("Core started", Beldalio_LogManager.log_level.log_info);
 
             MainWindow mainWindow = new MainWindow();
 
@@ -94,17 +95,17 @@ namespace PLC00xG2_Configurator
             // IsFatal accepts lead to shutdown below.
             e.Handled = true;
 
-            AppLog.WriteException(ex, AppLog.LogLevel.Error, "Unhandled exception: ");
-            if (AppLog.IsFatal(ex))
+            Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.Error, "Unhandled exception: ");
+            if (Beldalio_LogManager.IsCriticalException(ex))
             {
                 try
                 {
-                    AppLog.Write("Shuting down", AppLog.LogLevel.Error);
+                    Beldalio_LogManager.Log("Shuting down", Beldalio_LogManager.log_level.Error);
                     Shutdown();
                 }
                 catch (Exception exxx)
                 {
-                    AppLog.WriteException(exxx, AppLog.LogLevel.Fatal, "Unhandled exception: ");
+                    Beldalio_LogManager.LogException(exxx, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
             }
@@ -115,17 +116,17 @@ namespace PLC00xG2_Configurator
             // ExceptionObject need not be an Exception, so ex can be null here.
             Exception ex = e.ExceptionObject as Exception;
 
-            AppLog.WriteException(ex, AppLog.LogLevel.Error, "Unhandled domain exception: ");
-            if (AppLog.IsFatal(ex))
+            Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.Error, "Unhandled domain exception: ");
+            if (Beldalio_LogManager.IsCriticalException(ex))
             {
                 try
                 {
-                    AppLog.Write("Shuting down", AppLog.LogLevel.Error);
+                    Beldalio_LogManager.Log("Shuting down", Beldalio_LogManager.log_level.Error);
                     Shutdown();
                 }
                 catch (Exception exxx)
                 {
-                    AppLog.WriteException(exxx, AppLog.LogLevel.Fatal, "Unhandled exception: ");
+                    Beldalio_LogManager.LogException(exxx, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
             }

@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Management;
 using PLC00xG2_Configurator.Models;
 using PLC00xG2_Configurator.Services;
+using PlcConfigurator;
 using ZennoRix.Devices;
 
 namespace PLC00xG2_Configurator
@@ -31,7 +32,7 @@ namespace PLC00xG2_Configurator
 
         internal void InitializeSerialPortService()
         {
-            Helpers.Log("Initializing serial port service", Helpers.LogLevel.Debug);
+            Beldalio_LogManager.Log("Initializing serial port service", Beldalio_LogManager.log_level.log_debug);
 
             // Subscribe before the initial scan so a port added during the scan still raises an
             // event.
@@ -43,7 +44,7 @@ namespace PLC00xG2_Configurator
 
         internal void HaveSerialPortUnregisterEvents()
         {
-            Helpers.Log("Unregistering serial port events", Helpers.LogLevel.Debug);
+            Beldalio_LogManager.Log("Unregistering serial port events", Beldalio_LogManager.log_level.log_debug);
             // A new delegate for the same method removes the existing subscription, because
             // delegates compare by target and method.
             SerialPortService.PortsChanged -= new EventHandler<PortsChangedArgs>
@@ -57,7 +58,7 @@ namespace PLC00xG2_Configurator
         {
             if (ports == null)
             {
-                Helpers.Log("No port specified to check for a device", Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log("No port specified to check for a device", Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
@@ -68,25 +69,25 @@ namespace PLC00xG2_Configurator
                 {
                     // Each port is searched in turn; a port without a controller is only logged,
                     // so one empty port does not stop the scan.
-                    device = DiscoveryPLC.Search(DevFamily.PLC001, portName);
+                    device = DiscoveryUART.Search(DevFamily.PLC001, portName);
 
-                    if (device == null || DevType.Unknown == device.Type)
+                    if (device == null || DevTypes.Unknown == device.Type)
                     {
-                        Helpers.Log(string.Format("No PLC0-{0}", portName), Helpers.LogLevel.Trace);
+                        Beldalio_LogManager.Log(string.Format("No PLC0-{0}", portName), Beldalio_LogManager.log_level.log_trace);
                     }
                     else
                     {
-                        Helpers.Log(string.Format("PLC0-{0}", portName), Helpers.LogLevel.Trace);
+                        Beldalio_LogManager.Log(string.Format("PLC0-{0}", portName), Beldalio_LogManager.log_level.log_trace);
                         RaiseOnDeviceDiscoveredAsync(device);
                     }
                 }
             }
             catch (Win32Exception ex)
             {
-                Helpers.HandleException(ex, Helpers.LogLevel.Error);
+                Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.Error);
             }
 
-            Helpers.Log("Discover device FINISHED", Helpers.LogLevel.Debug);
+            Beldalio_LogManager.Log("Discover device FINISHED", Beldalio_LogManager.log_level.log_debug);
         }
 
         /// <param name="pName"></param>
@@ -111,12 +112,12 @@ namespace PLC00xG2_Configurator
                 ((SerialPort)_port).DataReceived += new SerialDataReceivedEventHandler(HandleDataReceived);
                 ret = true;
 
-                Helpers.Log("Port opened: " + pName, Helpers.LogLevel.Info);
+                Beldalio_LogManager.Log("Port opened: " + pName, Beldalio_LogManager.log_level.log_info);
             }
             catch (Exception e)
             {
                 _port = null;
-                Helpers.HandleException(e, Helpers.LogLevel.Error);
+                Beldalio_LogManager.LogException(e, Beldalio_LogManager.log_level.Error);
             }
 
             return ret;
@@ -141,7 +142,7 @@ namespace PLC00xG2_Configurator
                 }
 
                 _port = null;
-                Helpers.Log("Disconnect called", Helpers.LogLevel.Info);
+                Beldalio_LogManager.Log("Disconnect called", Beldalio_LogManager.log_level.log_info);
             }
         }
 
@@ -149,19 +150,19 @@ namespace PLC00xG2_Configurator
         {
             if (string.IsNullOrEmpty(data))
             {
-                Helpers.Log("No valid character to write, string is NULL or empty", Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log("No valid character to write, string is NULL or empty", Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
             if (_port == null)
             {
-                Helpers.Log("serial port not open", Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log("serial port not open", Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
             if (!((SerialPort)_port).IsOpen)
             {
-                Helpers.Log(string.Format("Serial port {0} is closed", ((SerialPort)_port).PortName), Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log(string.Format("Serial port {0} is closed", ((SerialPort)_port).PortName), Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
@@ -175,15 +176,15 @@ namespace PLC00xG2_Configurator
             }
             catch (IOException ex)
             {
-                Helpers.HandleException(ex, Helpers.LogLevel.Warn);
+                Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.log_warning);
                 // A failed write is reported as a port change so listeners can treat the port as
                 // gone.
                 RaisePortChanged(((SerialPort)_port).PortName);
             }
 
             // Logged even when the write failed and was handled above.
-            Helpers.Log("Bytes sent: " + data.Length, Helpers.LogLevel.Info);
-            Helpers.Log("Data sent: " + data, Helpers.LogLevel.Debug);
+            Beldalio_LogManager.Log("Bytes sent: " + data.Length, Beldalio_LogManager.log_level.log_info);
+            Beldalio_LogManager.Log("Data sent: " + data, Beldalio_LogManager.log_level.log_debug);
         }
 
         #endregion Methods
@@ -192,7 +193,7 @@ namespace PLC00xG2_Configurator
 
         private void HandlePortsChanged(object sender, PortsChangedArgs e)
         {
-            Helpers.Log("Serial ports changed: " + e.EventType.ToString(), Helpers.LogLevel.Info);
+            Beldalio_LogManager.Log("Serial ports changed: " + e.EventType.ToString(), Beldalio_LogManager.log_level.log_info);
 
             switch (e.EventType)
             {
@@ -227,19 +228,19 @@ namespace PLC00xG2_Configurator
             SerialPort sp = sender as SerialPort;
             if (sp == null)
             {
-                Helpers.Log("Sender is not a serial port", Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log("Sender is not a serial port", Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
             string s = sp.ReadExisting();
             if (s == null)
             {
-                Helpers.Log("String returened is NULL or empty", Helpers.LogLevel.Warn);
+                Beldalio_LogManager.Log("String returened is NULL or empty", Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
-            Helpers.Log("Bytes received: " + s.Length, Helpers.LogLevel.Info);
-            Helpers.Log("Data received: " + s, Helpers.LogLevel.Debug);
+            Beldalio_LogManager.Log("Bytes received: " + s.Length, Beldalio_LogManager.log_level.log_info);
+            Beldalio_LogManager.Log("Data received: " + s, Beldalio_LogManager.log_level.log_debug);
 
             RaiseCanICharacter(s);
         }

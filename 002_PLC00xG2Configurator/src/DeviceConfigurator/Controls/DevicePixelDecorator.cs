@@ -45,7 +45,7 @@ namespace DeviceConfigurator.Controls
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void EnsureRuntimeInitialized()
     {
-      GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.MEAGMNPKICGLGDAGAKFBJHOLICPKBANALFEJ();
+      StartupSupport.StartupStub.Initialize();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
         internal static LicenseUsageMode GetUsageMode()

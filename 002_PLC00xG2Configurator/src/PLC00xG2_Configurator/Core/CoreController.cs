@@ -2,17 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PLC00xG2_Configurator.Models;
+using PLC00xG2_Configurator.ViewModels;
+using PlcConfigurator;
 using ZennoRix.Devices;
 
-namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
+namespace PLC00xG2_Configurator.Core
 {
-  internal sealed class DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE
+  internal sealed class CoreController
   {
     /// <summary>
     /// One instance per process, created on first access. Lazy's default mode makes that first
     /// creation thread-safe.
     /// </summary>
-    private static readonly Lazy<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE> instance = new Lazy<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE>((Func<DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE>) (() => new DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE()));
+    private static readonly Lazy<CoreController> instance = new Lazy<CoreController>((Func<CoreController>) (() => new CoreController()));
     private EventHandler<TEventArgs<DevDescr>> deviceConnected;
     private EventHandler<TEventArgs<DevDescr>> deviceDisconnected;
     private EventHandler<TEventArgs<ControlAction>> controlActionUpdated;
@@ -21,9 +23,9 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
     private object portWatcher;
     private List<UARTDevDescr> devices;
 
-    public static DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE KBLMMEDIFIHELEJMOIOCLPIHHMOPLBIEMHOD() => DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE.instance.Value;
+    public static CoreController GetInstance() => CoreController.instance.Value;
 
-    private DNICDIIDBEFGCLNHCONHJNANDEGDLJEPOCDE()
+    private CoreController()
     {
     }
 
@@ -32,7 +34,7 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
     /// compare-exchange loop retries until no other thread has swapped the list in between, so no
     /// concurrent subscription is lost. The three methods below follow the same pattern.
     /// </summary>
-    public void LIJEKCJDFBOGAEHJGBENOJJGOBLIGINBAMLP(EventHandler<TEventArgs<DevDescr>> value)
+    public void AddPlcDeviceDetectedHandler(EventHandler<TEventArgs<DevDescr>> value)
     {
       EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceConnected;
       EventHandler<TEventArgs<DevDescr>> comparand;
@@ -67,7 +69,7 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       this.deviceConnected((object) this, new TEventArgs<DevDescr>(d));
     }
 
-    public void FOGOBNGJEGICJMNGAFLBCCLFCCINLDLBEGKO(EventHandler<TEventArgs<DevDescr>> value)
+    public void AddPlcDeviceLostHandler(EventHandler<TEventArgs<DevDescr>> value)
     {
       EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceDisconnected;
       EventHandler<TEventArgs<DevDescr>> comparand;
@@ -145,19 +147,19 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       // instead of being sent to a closed port.
       if (e == null || this.portWatcher == null)
         return;
-      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).HFIBODNCBMJHBHIMEDJIIAAHBCEMCPJOFABC(e.Data.SData);
+      ((ConnectionService) this.portWatcher).Write(e.Data.SData);
     }
 
     private void HandleDeviceArrived(object d, TEventArgs<DevDescr> e)
     {
       UARTDevDescr data;
       // The type check skips descriptors that are not UART ones. Contains avoids adding the same
-      // device twice when the watcher reports it again; it uses UARTDevDescr equality, which may
-      // be reference equality.
+      // device twice when the watcher reports it again; it uses UARTDevDescr equality, which
+      // compares type, serial and port.
       if ((data = e.Data as UARTDevDescr) == null || this.devices.Contains(data))
         return;
       this.devices.Add(data);
-      JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8268), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Debug, "");
+      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8268), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), Beldalio_LogManager.log_level.log_debug, "");
       this.RaiseDeviceConnected(data);
     }
 
@@ -174,7 +176,7 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       // in the list while it reacts.
       this.RaiseDeviceDisconnected(data);
       this.devices.Remove(data);
-      JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8338), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Debug, "");
+      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8338), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), Beldalio_LogManager.log_level.log_debug, "");
     }
 
     /// <summary>
@@ -188,13 +190,13 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
     /// list is created here, so device events that arrive before this call reach
     /// HandleDeviceArrived with a null list.
     /// </summary>
-    public void MPOGNMGEDAGGMLEAPGHLHJBOAPHACJOHPJLP()
+    public void Start()
     {
       if (this.isStarted)
         throw new InvalidOperationException(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8404));
-      this.portWatcher = (object) new ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB();
-      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).BPMEBLAKPKANHJJJDOJAPLFGGFCILCMGBJFA(new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived));
-      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).CKOLLODBHMGKJGCIEJPPCIMPLLKFENALJMGD(new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved));
+      this.portWatcher = (object) new ConnectionService();
+      ((ConnectionService) this.portWatcher).OnDeviceDiscovered += new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
+      ((ConnectionService) this.portWatcher).OnPortChanged += new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
       this.SetControlActionDone(new EventHandler<TEventArgs<ControlAction>>(this.HandleControlActionDone));
       // The list is created after the watcher handlers are attached. An arrival raised
       // synchronously during setup would still see the list as null.
@@ -202,9 +204,9 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       this.isStarted = true;
     }
 
-    public void GJBDFKFOBGCDMHEFOPGJCIHCPMMMCMPAMBKH() => ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).IJFIBEJBPBEFFIDIHHNJMOJLHPPOADLKNJHJ();
+    public void Activate() => ((ConnectionService) this.portWatcher).InitializeSerialPortService();
 
-    public void ABGCJEAMHAFPLEKKAILGHKKGOPBMAAGOPBDD(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.EACAKNEHDKCHOGJNEOPKKHMEGCEFHILPMELN d)
+    public void AttachProvider(IControlActionNotifier d)
     {
       if (d == null)
         return;
@@ -214,28 +216,28 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       d.ControlActionDone += this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
     }
 
-    public void KBOOKNPOFBDHNEABBKCPHNIBCKJPNDFCOOLJ(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.EACAKNEHDKCHOGJNEOPKKHMEGCEFHILPMELN d)
+    public void KBOOKNPOFBDHNEABBKCPHNIBCKJPNDFCOOLJ(IControlActionNotifier d)
     {
       if (d == null)
         return;
       d.ControlActionDone -= this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
     }
 
-    public void OBNNBBLLHMGBMAEBKPGOJJLPOLICJEGHJDHF(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.KDHICIGOOMKLOJMMECONICAFGHDBMJLAPCCL d)
+    public void AttachListener(IControlActionUpdateHandler d)
     {
       if (d == null)
         return;
       this.BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(d.ControlActionUpdatedEventHandler);
     }
 
-    public void DFNCKCBKIHAFFDIFPLJDFMKGPIANMBECBOGC(IAIOAOKEALCLKPJOCIBGDELJBKOIHNJHGKHM.KDHICIGOOMKLOJMMECONICAFGHDBMJLAPCCL d)
+    public void DFNCKCBKIHAFFDIFPLJDFMKGPIANMBECBOGC(IControlActionUpdateHandler d)
     {
       if (d == null)
         return;
       this.JCPGBGGEIDMOGJMCNJNGMHODILJCNOOPGHHP(d.ControlActionUpdatedEventHandler);
     }
 
-    public bool NNAOCOAPLBLMGCFIDKIDJEABNDNBPFCILBNP(UARTDevDescr d)
+    public bool Connect(UARTDevDescr d)
     {
       bool flag;
       if (d != null)
@@ -243,11 +245,11 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
         // A failed connect leaves the data handler unattached, so no ControlAction updates are
         // raised for a device that never opened. A null device returns false without touching the
         // port.
-        flag = ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Connect(d.PortName);
+        flag = ((ConnectionService) this.portWatcher).Connect(d.PortName);
         if (flag)
         {
-          ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
-          ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).CDMHLCNNDNOEAMPNGAFMOIEKFELDELIDFHND(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
+          ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+          ((ConnectionService) this.portWatcher).OnDataReceived += new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
         }
       }
       else
@@ -255,10 +257,10 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       return flag;
     }
 
-    public void CFNDGILJPNHLKAJJFOCMKKJEPFBEOHHGHPAL()
+    public void Disconnect()
     {
-      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
-      ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Disconnect();
+      ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+      ((ConnectionService) this.portWatcher).Disconnect();
     }
 
     /// <summary>
@@ -266,15 +268,15 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
     /// application event. It tears down the watcher first, then shuts the application down. If the
     /// shutdown throws, the error is logged and the process is killed, so exit still happens.
     /// </summary>
-    public void DAGNJLOMLFKOHFEKEEDHKDNHCLJOAOLMMNGB(object d, EventArgs e)
+    public void MainWindowClosed(object d, EventArgs e)
     {
       if (this.portWatcher != null)
       {
-        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).GLIIFNKOOOAMKIFFAEHPHHFMNOOEJEBLAFIJ();
-        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).Disconnect();
-        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).MOMBGHGCFKJKDCIDDOHPDNBPKKDJMGBPHFMF(new EventHandler<TEventArgs<string>>(this.HandleDataReceived));
-        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).AOAENOPOJJNKPMMGPDHNFDNCNCMLIOGOIBIE(new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived));
-        ((ENNKDAKKMMOOIGALCBANCEDEELMBDILHCDDB) this.portWatcher).PFPICBAJDIOIGCKKEONOIOLNDKBMPCLDKGLG(new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved));
+        ((ConnectionService) this.portWatcher).HaveSerialPortUnregisterEvents();
+        ((ConnectionService) this.portWatcher).Disconnect();
+        ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+        ((ConnectionService) this.portWatcher).OnDeviceDiscovered -= new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
+        ((ConnectionService) this.portWatcher).OnPortChanged -= new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
         // Clearing the field makes a second call skip the teardown. It also makes
         // HandleControlActionDone ignore commands that arrive after exit. Calls through line 178,
         // 213 or 226 after this point would fail on the cast of null.
@@ -282,12 +284,12 @@ namespace NKBNPILBMNKKNNEGLFAAKELKJDEAEAJMANNN
       }
       try
       {
-        JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.FEOPDHMDHNEEINGNMEIFCLOIDLHJAIIGAHIG(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(392), JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Info, "");
+        Beldalio_LogManager.Log(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(392), Beldalio_LogManager.log_level.log_info, "");
         System.Windows.Application.Current.Shutdown();
       }
       catch (Exception ex)
       {
-        JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.HCIKCBMJOJCLGGLAGGPOODAPMLNHJFHCFGMO(ex, JGNKFPOJCINODEBNJKCFNHLOFLMCABDGGPPH.GGMJCPAEIJOLLODIJGJHDNGLPGIIMHIGGHHH.AICKFDCPADNMDCLCAPDOMJKCGPMPPNHLPGNC.Error, "");
+        Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.Error, "");
         // Last resort when a normal WPF shutdown fails. No finalizers or exit handlers run after a
         // kill, which is why the port teardown comes before the try.
         System.Diagnostics.Process.GetCurrentProcess().Kill();

@@ -68,7 +68,7 @@ namespace PLC00xG2_Configurator.Runtime
 
     internal static void Initialize()
     {
-      GIKFNJHBAJEAMHFHOLFIENCBONEGMKKDOHGO.DCJGEECJNPHHHAMBFLFCJNJPDHPNEJNNKOCA.MEAGMNPKICGLGDAGAKFBJHOLICPKBANALFEJ();
+      StartupSupport.StartupStub.Initialize();
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ namespace PLC00xG2_Configurator.Runtime
     /// </summary>
     internal static RuntimeTypeHandle GetTypeHandle(int token)
     {
-      return CFJHKEAEFBAMNECACBCDONAKCBAEICAFJPEJ.BCHCEJPMLONOGNCJOEEGHKPABFGJEHLOOBAD.FBJKDGDBEJFLKGCPCCEEAONKKMFPMKMMNAFA(token);
+      return MetadataSupport.ModuleTokenResolver.ResolveTypeHandle(token);
     }
 
     internal static Type GetTypeFromHandle(RuntimeTypeHandle d)

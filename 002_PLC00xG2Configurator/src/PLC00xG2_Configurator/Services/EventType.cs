@@ -3,7 +3,7 @@ using System.Management;
 using System.Windows;
 using GalaSoft.MvvmLight;
 
-using PLC00xG2_Configurator.Helper;
+using PLC00xG2_Configurator.Helpers;
 using PLC00xG2_Configurator.Models;
 
 namespace PLC00xG2_Configurator.Services

@@ -14,12 +14,14 @@ using System.Windows;
 using System.Windows.Input;
 using PLC00xG2_Configurator.Models;
 using PLC00xG2_Configurator.Enums;
-using PLC00xG2_Configurator.Interfaces;
+using PLC00xG2_Configurator.ViewModels;
 using PLC00xG2_Configurator.Logging;
 using PLC00xG2_Configurator.Helpers;
 using PLC00xG2_Configurator.Common;
 using System.Diagnostics.CodeAnalysis;
 using LogLevel = PLC00xG2_Configurator.Logging.Logger.LogLevel;
+using Settings = PLC00xG2_Configurator.Common.Constants;
+using Utils = HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG.UiHelper;
 
 namespace PLC00xG2_Configurator.ViewModel
 {
@@ -28,7 +30,7 @@ namespace PLC00xG2_Configurator.ViewModel
     /// as command strings; device replies come back as text through HandleControlUpdated and are
     /// matched against regular expressions loaded from resources.
     /// </summary>
-    public class GCodeViewModel : ViewModelBase, IControlAction, IPropertyCheck
+    public class GCodeViewModel : ViewModelBase, IControlActionNotifier, IControlActionUpdateHandler
     {
 
         #region Events
@@ -70,7 +72,7 @@ namespace PLC00xG2_Configurator.ViewModel
                         // Group 2 holds the numeric value; if it cannot be parsed,
                         // Settings.MinStepsPer is used, so a bad reply sets the minimum rather
                         // than keeping the old value.
-                        StepsPer = Utils.ToInt32(match.Groups[2].Value, Settings.MinStepsPer);
+                        StepsPer = Utils.ParseInt(match.Groups[2].Value, Settings.MinStepsPer);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_10, _stepsPer), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -82,7 +84,7 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_11, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Same fallback rule as steps: an unparsable value becomes
                         // Settings.MinVelocity.
-                        Velocity = Utils.ToInt32(match.Groups[2].Value, Settings.MinVelocity);
+                        Velocity = Utils.ParseInt(match.Groups[2].Value, Settings.MinVelocity);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_12, _velocity), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -93,7 +95,7 @@ namespace PLC00xG2_Configurator.ViewModel
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_3, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // An unparsable value becomes Settings.MinAccel.
-                        Accel = Utils.ToInt32(match.Groups[2].Value, Settings.MinAccel);
+                        Accel = Utils.ParseInt(match.Groups[2].Value, Settings.MinAccel);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_13, _accel), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -129,7 +131,7 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_6, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Group 1 is the line number. An unparsable number becomes -1, which falls
                         // outside the valid range and is only logged as invalid.
-                        index = Utils.ToInt32(match.Groups[1].Value, -1);
+                        index = Utils.ParseInt(match.Groups[1].Value, -1);
 
                         if ((index >= Settings.MinValueOfONSetting) && (index <= Settings.MaxValueOfONSetting))
                         {
@@ -198,7 +200,7 @@ namespace PLC00xG2_Configurator.ViewModel
                             if (_indexOfCurrentLine25OfInnLoop && OnLostItemsSet.Count > 0)
                             {
                                 //stuff for reading lost items of Onxx
-                                Utils.RunAsync(() => ReadAllItemsOfONSettingAgain(), null);
+                                Utils.RunInBackground(() => ReadAllItemsOfONSettingAgain(), null);
                             }
                         }
                         else
@@ -442,8 +444,8 @@ namespace PLC00xG2_Configurator.ViewModel
             _deviceGCodeStringList = new Dictionary<int, string>();
             OnLostItemsSet = new HashSet<int>();
             //set a few helper variables for focus and navigation and stuff
-            MVM = (MainWindowViewModel)((PLC00xG2Configurator)Application.Current).COMM.Application.DataContext; //main app view model
-            VSM = (VisualStateViewModel)((PLC00xG2Configurator)Application.Current).Resources["VSM"]; //resource visual state view model
+            MVM = (MainWindowViewModel)((App)Application.Current).MainWindow.DataContext; //main app view model
+            VSM = (VisualStateViewModel)((App)Application.Current).Resources["VSM"]; //resource visual state view model
             _resources = Application.Current.Resources;
         }
         #endregion
@@ -453,7 +455,7 @@ namespace PLC00xG2_Configurator.ViewModel
         {
             // Only steps, velocity and acceleration are passed here, while
             // WriteMotionSettingsOnLostFocus also passes the axis to the same format string.
-            string cmdString = String.Format(Settings.DeviceCommandStringLUT[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel);
+            string cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel);
             Logger.LogAndShowOnStatusBar(Properties.Resources.GCodeViewModel_WriteMotionSettingsToDevice_ + cmdString, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
             RaiseControlActionDone(new ControlAction(cmdString));
             // Sleeps on the calling thread, which may be the UI thread when the command is run
@@ -471,20 +473,20 @@ namespace PLC00xG2_Configurator.ViewModel
             _index = 0;
             _indexOfCurrentLine25OfInnLoop = false;
             DeviceGCodeStrings = string.Empty;
-            Utils.RunAsync(() => ReadAllGCodeItemsFromDevice(), null);
+            Utils.RunInBackground(() => ReadAllGCodeItemsFromDevice(), null);
 
         }
 
         private void ReadSpecificGCodeStringFromDevice(int index)
         {
-            var cmdString = String.Format(Settings.DeviceCommandStringLUT[DeviceCommands.ReadGCodeString], index);
+            var cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.ReadGCodeString], index);
             RaiseControlActionDone(new ControlAction(cmdString));
         }
 
         private void ReadMotionSettingsFromDevice()
         {
             Logger.LogAndShowOnStatusBar(Properties.Resources.GCodeViewModel_ReadMotionSettingsFromDevice_, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-            RaiseControlActionDone(new ControlAction(Settings.DeviceCommandStringLUT[DeviceCommands.ReadMotionSettings]));
+            RaiseControlActionDone(new ControlAction(Settings.MessageSchema()[DeviceCommands.ReadMotionSettings]));
             // Blocks the calling thread for Settings.ReadDelay after sending.
             Thread.Sleep(Settings.ReadDelay);
         }
@@ -495,7 +497,7 @@ namespace PLC00xG2_Configurator.ViewModel
         private void WriteGCodeToDevice()
         {
             Logger.LogAndShowOnStatusBar("[m_strTextOnNow2]=" + EditorGCodeStrings, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-            Utils.RunAsync(() => WriteGCodeToDevice0(), null);
+            Utils.RunInBackground(() => WriteGCodeToDevice0(), null);
         }
 
         private void LoadGCodeFromFile()
@@ -515,7 +517,7 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     // The file is read off the UI thread. The editor text is then set back on the
                     // UI thread inside LoadGCodeFileFromDisk.
-                    Utils.RunAsync(() =>
+                    Utils.RunInBackground(() =>
                     {
                         Logger.LogAndShowOnStatusBar("[_openGCodeFileNameStr]=" + dlg.FileName, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         var success = LoadGCodeFileFromDisk(dlg.FileName);
@@ -537,7 +539,7 @@ namespace PLC00xG2_Configurator.ViewModel
 
             if (result.HasValue && result.Value)
             {
-                Utils.RunAsync(() =>
+                Utils.RunInBackground(() =>
                 {
                     Logger.LogAndShowOnStatusBar("[_openGCodeFileNameStr]=" + dlg.FileName, LogLevel.Debug, "");
                     var success = WriteGCodeToDisk(dlg.FileName);
@@ -674,7 +676,7 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     // Line numbers sent to the device are one-based, while the array is
                     // zero-based.
-                    var action = String.Format(Settings.DeviceCommandStringLUT[DeviceCommands.WriteGCodeString], (indexOfGcodeStrings + 1), gCodeStrings[indexOfGcodeStrings]);
+                    var action = String.Format(Settings.MessageSchema()[DeviceCommands.WriteGCodeString], (indexOfGcodeStrings + 1), gCodeStrings[indexOfGcodeStrings]);
                     RaiseControlActionDone(new ControlAction(action));
                     // The pause between writes keeps commands from arriving faster than the device
                     // handles them.
@@ -754,7 +756,7 @@ namespace PLC00xG2_Configurator.ViewModel
         {
             if (MVM.ValidateAndUpdateTextBox(e.Source))
             {
-                var strAction = String.Format(Settings.DeviceCommandStringLUT[DeviceCommands.WriteMotionSettings]
+                var strAction = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings]
                                              , StepsPer, Velocity, Accel, Axis);
 
                 RaiseControlActionDone(new ControlAction(strAction));

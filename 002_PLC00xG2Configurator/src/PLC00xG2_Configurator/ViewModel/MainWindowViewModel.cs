@@ -5,7 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Wpf.UiUtils.Helpers;
+using FocusHelper = PLC00xG2_Configurator.Infrastructure.Attachable_Properties;
+using TextBoxHelper = HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG.UiHelper;
 using NLog;
 using PLC00xG2_Configurator.View;
 
@@ -203,7 +204,7 @@ namespace PLC00xG2_Configurator.ViewModel
         }
         void TextBoxValueEnteredExecute(TextBox d)
         {
-            if (!TextBoxHelper.ValidateTextBox(d))
+            if (!TextBoxHelper.UpdateTextSource(d))
             {
                 // Select-all is queued on the dispatcher so it runs after the current key
                 // handling. Run at once, it could be undone by that handling.
@@ -212,9 +213,9 @@ namespace PLC00xG2_Configurator.ViewModel
             else
             {
                 bool focusMoved = false;
-                TextBoxHelper.MoveFocusToNextControl(d, out focusMoved);
+                TextBoxHelper.FocusPreferredElement(d, out focusMoved);
                 if (!focusMoved)
-                    TextBoxHelper.MoveFocusToFirstControl(d, out focusMoved);
+                    TextBoxHelper.FocusDefaultElement(d, out focusMoved);
             }
         }
         void TextEditorTextChangedExecute(object d)
@@ -230,7 +231,7 @@ namespace PLC00xG2_Configurator.ViewModel
             TextBox tb2 = tb as TextBox;
             if (tb2 != null)
             {
-                if (TextBoxHelper.ValidateTextBox(tb2))
+                if (TextBoxHelper.UpdateTextSource(tb2))
                     return true;
 
                 System.Windows.Data.BindingExpression be =

@@ -13,15 +13,17 @@ namespace PLC00xG2_Configurator.ViewModel
     using GalaSoft.MvvmLight.Ioc;
     using GalaSoft.MvvmLight.Threading;
 
+    using PLC00xG2_Configurator.Core;
     using PLC00xG2_Configurator.Enums;
     using PLC00xG2_Configurator.Models;
+    using PLC00xG2_Configurator.ViewModels;
 
     using ZennoRix.Devices;
 
     /// <summary>
     /// Interaction logic for PLC00xViewModel.
     /// </summary>
-    public class PLC00xViewModel : ViewModelBase, IControlActionRaiser, IControlActionChecker
+    public class PLC00xViewModel : ViewModelBase, IControlActionNotifier, IControlActionUpdateHandler
     {
         private readonly VisualStateViewModel stateViewModel;
 
@@ -195,7 +197,7 @@ namespace PLC00xG2_Configurator.ViewModel
 
             // The state stays Connecting for the whole call, so bindings on DevConnState can
             // reflect the pending attempt.
-            if (PlcDeviceManager.GetInstance().Connect(this.SelectedDevice))
+            if (CoreController.GetInstance().Connect(this.SelectedDevice))
             {
                 this.DevConnState = DeviceConnectionState.Connected;
                 // The flag is set on the selected instance, which is what Disconnect and
@@ -226,7 +228,7 @@ namespace PLC00xG2_Configurator.ViewModel
                 return;
 
             this.DevConnState = DeviceConnectionState.Disconnecting;
-            PlcDeviceManager.GetInstance().Disconnect();
+            CoreController.GetInstance().Disconnect();
             this.DevConnState = DeviceConnectionState.Disconnected;
 
             // The flag is cleared only after the manager call returns, so a throwing Disconnect
