@@ -78,6 +78,30 @@ namespace PLC00xG2_Configurator.Common
     public static string PositionY() => "Y";
     public static string PositionZ() => "Z";
 
+    public static string DefaultAxis => PositionX();
+
+    /// <summary>
+    /// The device program has lines 1 to 25, one statement each.
+    /// </summary>
+    public static int MinValueOfONSetting => 1;
+    public static int MaxValueOfONSetting => 25;
+
+    /// <summary>
+    /// Pauses in milliseconds after each command sent to the device.
+    /// </summary>
+    public static int ReadDelay => 100;
+    public static int WriteDelay => 100;
+
+    /// <summary>
+    /// Largest G-code file that is loaded, in bytes.
+    /// </summary>
+    public static int BufferSize => MaxGCodeLength();
+
+    /// <summary>
+    /// Statements are separated as GCodeValidationRule separates them.
+    /// </summary>
+    public static string[] LineSeparators => new string[] { ";", System.Environment.NewLine, "\n" };
+
     // 오류
     public static string ErrorResponse() => "ER";
     /// <summary>

@@ -12,6 +12,12 @@ namespace PLC00xG2_Configurator.Models
     /// </summary>
     public class ObservableDevDescr : UARTDevDescr, INotifyPropertyChanged
     {
+        public ObservableDevDescr(UARTDevDescr device, bool isConnected)
+            : base(device.Type, device.MediaType, device.Version, device.Serial, device.Bootloader, device.PortName, device.Binary)
+        {
+            this.isConnected = isConnected;
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected void RaisePropertyChanged(string property)
