@@ -35,6 +35,10 @@ namespace PLC00xG2_Configurator
             // marshal back to this dispatcher.
             DispatcherHelper.Initialize();
 
+            // Resources are built on first use: the locator, which registers the view models in
+            // SimpleIoc, is asked for before anything is taken from SimpleIoc.
+            FindResource("Locator");
+
             Beldalio_LogManager.Log("       LOG START         ", Beldalio_LogManager.log_level.log_info);
 
             Beldalio_LogManager.Log("PLC00x Configuration Software " + Assembly.GetExecutingAssembly().GetName().Version, Beldalio_LogManager.log_level.log_info);
