@@ -1,4 +1,6 @@
 using System.Windows;
+using GalaSoft.MvvmLight.Ioc;
+using PLC00xG2_Configurator.ViewModel;
 
 namespace PLC00xG2_Configurator.View
 {
@@ -9,6 +11,9 @@ namespace PLC00xG2_Configurator.View
     {
         public MainWindow()
         {
+            // Set before the XAML builds GCodeViewModel, which takes the main view model from
+            // the main window's DataContext.
+            DataContext = SimpleIoc.Default.GetInstance<MainWindowViewModel>();
             InitializeComponent();
         }
     }
