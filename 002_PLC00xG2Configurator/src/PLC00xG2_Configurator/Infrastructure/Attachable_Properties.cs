@@ -44,7 +44,7 @@ namespace PLC00xG2_Configurator.Infrastructure
         public static readonly DependencyProperty BooleanTriggerProperty =
             DependencyProperty.RegisterAttached("BooleanTrigger", typeof(bool), typeof(Attachable_Properties), new UIPropertyMetadata(false, BooleanTriggerProperty_Changed));
 
-        public static readonly DependencyProperty FocusedElementProperty = DependencyProperty.RegisterAttached("BooleanTrigger", typeof(IInputElement), typeof(Attachable_Properties), new FrameworkPropertyMetadata(null, FocusedElementProperty_Changed));
+        public static readonly DependencyProperty FocusedElementProperty = DependencyProperty.RegisterAttached("FocusedElement", typeof(IInputElement), typeof(Attachable_Properties), new FrameworkPropertyMetadata(null, FocusedElementProperty_Changed));
 
         public static bool GetFocusedElement(DependencyObject obj)
         {

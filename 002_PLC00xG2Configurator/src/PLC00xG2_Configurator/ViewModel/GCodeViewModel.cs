@@ -447,6 +447,7 @@ namespace PLC00xG2_Configurator.ViewModel
             MVM = (MainWindowViewModel)((App)Application.Current).MainWindow.DataContext; //main app view model
             VSM = (VisualStateViewModel)((App)Application.Current).Resources["VSM"]; //resource visual state view model
             _resources = Application.Current.Resources;
+            ControlActionUpdatedEventHandler = HandleControlUpdated;
         }
         #endregion
 

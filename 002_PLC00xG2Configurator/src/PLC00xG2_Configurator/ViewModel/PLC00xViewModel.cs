@@ -9,7 +9,7 @@ namespace PLC00xG2_Configurator.ViewModel
     using System.Windows.Threading;
 
     using GalaSoft.MvvmLight;
-    using GalaSoft.MvvmLight.Command;
+    using GalaSoft.MvvmLight.CommandWpf;
     using GalaSoft.MvvmLight.Ioc;
     using GalaSoft.MvvmLight.Threading;
 
@@ -42,6 +42,8 @@ namespace PLC00xG2_Configurator.ViewModel
             this.PlcDeviceDetectedEventHandler = this.OnPlcDeviceDetected;
             this.PlcDeviceLostEventHandler = this.OnPlcDeviceLost;
             this.ControlActionUpdatedEventHandler = this.OnControlActionUpdated;
+            this.stateViewModel = (VisualStateViewModel)System.Windows.Application.Current.Resources["VSM"];
+            this.GetAvailableDevices();
         }
 
         public event EventHandler<TEventArgs<ControlAction>> ControlActionDone;

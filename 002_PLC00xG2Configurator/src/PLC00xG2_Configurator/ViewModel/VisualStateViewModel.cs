@@ -14,6 +14,11 @@ namespace PLC00xG2_Configurator.ViewModel
     /// </summary>
     public class VisualStateViewModel : ViewModelBase
     {
+        public VisualStateViewModel()
+        {
+            DetermineFontAndMarginSize();
+        }
+
         private double _dpiScaleX;
         public double DPIScaleX
         {
