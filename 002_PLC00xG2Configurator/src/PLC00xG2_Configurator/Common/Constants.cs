@@ -60,7 +60,7 @@ namespace PLC00xG2_Configurator.Common
 
     // Message Schema (Region, Commands)
     public static Dictionary<DeviceCommands, string> MessageSchema() => new Dictionary<DeviceCommands, string>()
-        { { DeviceCommands.ReadMotionSettings, "C" + SubAddressBase() + "R" }, { DeviceCommands.WriteMotionSettings, "C" + SubAddressBase() + "W" }, { DeviceCommands.ReadGCodeString, (string)GetString(8572) }, { DeviceCommands.WriteGCodeString, (string)GetString(8596) } };
+        { { DeviceCommands.ReadMotionSettings, "C" + SubAddressBase() + "R" }, { DeviceCommands.WriteMotionSettings, "C" + SubAddressBase() + "W{0},{1},{2},{3}" }, { DeviceCommands.ReadGCodeString, (string)GetString(8572) }, { DeviceCommands.WriteGCodeString, (string)GetString(8596) } };
     // 레지스터의 맨처음 데이터. 원격 측정 값
     public static string TelemetryPrefix() => "T";
     // 존재하는 명령 목록

@@ -454,9 +454,8 @@ namespace PLC00xG2_Configurator.ViewModel
         #region Methods
         private void WriteMotionSettingsToDevice()
         {
-            // Only steps, velocity and acceleration are passed here, while
-            // WriteMotionSettingsOnLostFocus also passes the axis to the same format string.
-            string cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel);
+            // Steps, velocity, acceleration and axis, as WriteMotionSettingsOnLostFocus passes them.
+            string cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel, _axis);
             Logger.LogAndShowOnStatusBar(Properties.Resources.GCodeViewModel_WriteMotionSettingsToDevice_ + cmdString, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
             RaiseControlActionDone(new ControlAction(cmdString));
             // Sleeps on the calling thread, which may be the UI thread when the command is run
