@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 using ZennoRix.Tools;
@@ -103,12 +104,51 @@ namespace ZennoRix.Devices.Tests
         {
             // Every request gets a serial reply that would be taken if its CRC were right.
             byte[] reply = new byte[] { 0x8e, 0xf1, 0xa5, 0xb3, 8, 0x0f, 0x0C, 0x34, 0x56, 0x78, 0, 0 };
-            CRCTool crc = new CRCTool();
-            crc.Init(CRCTool.CRCCode.CRC_16);
-            ushort wrong = (ushort)(crc.CalcCRCITT(reply, 4, 6) ^ 1);
+            ushort wrong = (ushort)(Crc(reply, 4, 6) ^ 1);
             reply[10] = (byte)(wrong >> 8);
             reply[11] = (byte)wrong;
 
+            Assert.Null(SearchWithDevice(true, request => reply));
+        }
+
+        [Theory]
+        [InlineData(8)]
+        [InlineData(4)]
+        public void TruncatedBinaryReplyFindsNothing(byte length)
+        {
+            // Eight bytes whose length byte goes past them, or a whole frame too short for a value.
+            byte[] reply = new byte[] { 0x8e, 0xf1, 0xa5, 0xb3, length, 0x0f, 0, 0 };
+            ushort crc = Crc(reply, 4, 2);
+            reply[6] = (byte)(crc >> 8);
+            reply[7] = (byte)crc;
+
+            Assert.Null(SearchWithDevice(true, request => reply));
+        }
+
+        [Fact]
+        public void TextVersionAfterAnEchoedLineIsRead()
+        {
+            UARTDevDescr dev = SearchWithDevice(false, request =>
+                request.Contains("serial") ? Encoding.ASCII.GetBytes("serial\r\n0x17000042\r\n")
+                : request.Contains("ver") ? Encoding.ASCII.GetBytes("ver\r\nversion: v4.3.2.1\r\n") : null);
+
+            Assert.Equal(0x17000042u, dev.Serial);
+            Assert.Equal("4.3.2.1", dev.Version.ToString());
+        }
+
+        private static ushort Crc(byte[] data, int offset, int len)
+        {
+            CRCTool crc = new CRCTool();
+            crc.Init(CRCTool.CRCCode.CRC_16);
+            return crc.CalcCRCITT(data, offset, len);
+        }
+
+        /// <summary>
+        /// Runs Search or SearchBinary while the device end answers each request it reads with what
+        /// answer gives for it, and with nothing for null.
+        /// </summary>
+        private static UARTDevDescr SearchWithDevice(bool binary, Func<string, byte[]> answer)
+        {
             using (PtyPair pair = new PtyPair())
             using (SerialPort device = new SerialPort(pair.DeviceEnd))
             {
@@ -122,8 +162,11 @@ namespace ZennoRix.Devices.Tests
                     {
                         try
                         {
-                            device.Read(request, 0, request.Length);
-                            device.Write(reply, 0, reply.Length);
+                            byte[] reply = answer(Encoding.ASCII.GetString(request, 0, device.Read(request, 0, request.Length)));
+                            if (reply != null)
+                            {
+                                device.Write(reply, 0, reply.Length);
+                            }
                         }
                         catch (TimeoutException)
                         {
@@ -131,11 +174,16 @@ namespace ZennoRix.Devices.Tests
                     }
                 });
 
-                UARTDevDescr dev = DiscoveryUART.SearchBinary(DevFamily.Unknown, pair.Port);
-                done = true;
-                answering.Wait();
-
-                Assert.Null(dev);
+                try
+                {
+                    return binary ? DiscoveryUART.SearchBinary(DevFamily.Unknown, pair.Port)
+                                  : DiscoveryUART.Search(DevFamily.Unknown, pair.Port);
+                }
+                finally
+                {
+                    done = true;
+                    answering.Wait();
+                }
             }
         }
     }

@@ -214,12 +214,12 @@ namespace ZennoRix.Devices
                     // The version text starts after the 'v' that follows "version:", which is 8
                     // characters long.
                     int s1 = str.IndexOf("v", start_idx + 8);
-                    // The end is the first CR or LF in the whole reply, not the first after the
-                    // marker, so the version must sit on the first line.
-                    int len = SubStrLen(str, 0);
-                    if (s1 != -1 && len != -1)
+                    // The end is the first CR or LF after that 'v', so lines before the marker,
+                    // such as an echo of the command, are skipped.
+                    int len = s1 != -1 ? SubStrLen(str, s1 + 1) : -1;
+                    if (len >= 0)
                     {
-                        version = str.Substring(s1 + 1, len - (s1 + 1));
+                        version = str.Substring(s1 + 1, len);
                         ok = true;
                     }
                 }
@@ -381,7 +381,9 @@ namespace ZennoRix.Devices
             RequestError err = RequestError.Ok;
             byte[] ans = SyncBinaryRequest(portName, CreateBinaryCommand(BinaryCommands.CMD_GET_VERSION), out err);
      
-            if (err == RequestError.Ok && ans.Length > syncCmdLen)
+            // The frame must hold the four value bytes, and the length byte must stay within the
+            // received bytes.
+            if (err == RequestError.Ok && ans.Length >= cmdOffset + 1 + 4 && lenCmdOffset + ans[lenCmdOffset] <= ans.Length)
             {
                 // Checks from the length byte over the number of bytes that byte gives, which
                 // includes the received CRC. Only a result of 0 counts as a valid frame.
@@ -408,7 +410,8 @@ namespace ZennoRix.Devices
 
             byte[] ans = SyncBinaryRequest(port_name, CreateBinaryCommand(BinaryCommands.CMD_GET_SERIAL), out err);
 
-            if (err == RequestError.Ok && ans.Length > syncCmdLen)
+            // Same frame checks as VersionBinaryRequest.
+            if (err == RequestError.Ok && ans.Length >= cmdOffset + 1 + 4 && lenCmdOffset + ans[lenCmdOffset] <= ans.Length)
             {
                 ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, (int)ans[lenCmdOffset]);
                 if (crc_calc_value == 0)
@@ -429,7 +432,7 @@ namespace ZennoRix.Devices
 
             byte[] cmd = CreateBinaryCommand(BinaryCommands.CMD_SET_VAR_INT, streamDataVarIntIdx, 0);
             byte[] ans = SyncBinaryRequest(port_name, cmd, out err);
-            if (err == RequestError.Ok && ans.Length > syncCmdLen)
+            if (err == RequestError.Ok && ans.Length > syncCmdLen && lenCmdOffset + ans[lenCmdOffset] <= ans.Length)
             {
                 ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, (int)ans[lenCmdOffset]);
 
@@ -664,7 +667,7 @@ namespace ZennoRix.Devices
             return bytes;
         }
         /// <summary>
-        /// Distance from start to the first CR or LF. With start 0, -1 means neither was found.
+        /// Distance from start to the first CR or LF. A negative result means neither was found.
         /// </summary>
         private static int SubStrLen(string str, int start)
         {
