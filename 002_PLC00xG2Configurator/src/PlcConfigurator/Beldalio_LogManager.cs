@@ -53,7 +53,7 @@ namespace PlcConfigurator
                 loggingConfiguration.AddTarget(GetString(6168), asyncTargetWrapper);
                 // The rule minimum comes from _minLevel (Debug), so trace messages are filtered
                 // out.
-                LoggingRule item = new LoggingRule(GetString(6190), Beldalio_LogManager._minLevel, fileTarget);
+                LoggingRule item = new LoggingRule(GetString(6190), Beldalio_LogManager._minLevel, asyncTargetWrapper);
                 loggingConfiguration.LoggingRules.Add(item);
                 // This replaces any NLog configuration already in place. The flag is set only
                 // after this succeeds, so a throw above leaves it false and the next call retries.

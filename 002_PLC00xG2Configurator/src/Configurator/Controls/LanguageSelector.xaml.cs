@@ -87,6 +87,8 @@ namespace Configurator.Controls
                     {
 
                         var itemPath = item.Source.OriginalString.Substring(indexS, indexE - indexS).Replace("component/", string.Empty);
+                        // Only the culture after the last '.' stands for {0} in the paths.
+                        itemPath = itemPath.Substring(itemPath.LastIndexOf('.') + 1);
                         foreach (var path in locDictionaryPaths)
                         {
                             // A dictionary counts as old only when the rebuilt path equals its
@@ -111,14 +113,14 @@ namespace Configurator.Controls
                 var newDict = new ResourceDictionary();
                 try
                 {
-                    newDict.Source = new Uri(string.Format(path, c), UriKind.Absolute);
+                    newDict.Source = new Uri(string.Format(path, c), UriKind.Relative);
                 }
                 catch
                 {
-                    // If the culture path cannot be turned into a URI, this falls back to the path
+                    // If the culture's dictionary cannot be loaded, this falls back to the path
                     // formatted with an empty culture.
                     var replacePath = string.Format(path, string.Empty).Replace("{0}", "component/");
-                    newDict.Source = new Uri(replacePath, UriKind.Absolute);
+                    newDict.Source = new Uri(replacePath, UriKind.Relative);
                 }
                 newDicts.Add(newDict);
             }

@@ -62,11 +62,12 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseDeviceConnected(DevDescr d)
     {
-      // The handler field is read twice, once in the check and once in the call. If another thread
-      // removes the last handler between the two reads, the call gets null.
-      if (this.deviceConnected == null)
+      // The handler field is read once, so another thread removing the last handler cannot make
+      // the call get null.
+      EventHandler<TEventArgs<DevDescr>> handler = this.deviceConnected;
+      if (handler == null)
         return;
-      this.deviceConnected((object) this, new TEventArgs<DevDescr>(d));
+      handler((object) this, new TEventArgs<DevDescr>(d));
     }
 
     public void AddPlcDeviceLostHandler(EventHandler<TEventArgs<DevDescr>> value)
@@ -97,9 +98,10 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseDeviceDisconnected(DevDescr d)
     {
-      if (this.deviceDisconnected == null)
+      EventHandler<TEventArgs<DevDescr>> handler = this.deviceDisconnected;
+      if (handler == null)
         return;
-      this.deviceDisconnected((object) this, new TEventArgs<DevDescr>(d));
+      handler((object) this, new TEventArgs<DevDescr>(d));
     }
 
     public void BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(EventHandler<TEventArgs<ControlAction>> value)
@@ -130,9 +132,10 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseControlActionUpdated(ControlAction d)
     {
-      if (this.controlActionUpdated == null)
+      EventHandler<TEventArgs<ControlAction>> handler = this.controlActionUpdated;
+      if (handler == null)
         return;
-      this.controlActionUpdated((object) this, new TEventArgs<ControlAction>(d));
+      handler((object) this, new TEventArgs<ControlAction>(d));
     }
 
     public EventHandler<TEventArgs<ControlAction>> KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA() => this.controlActionDone;

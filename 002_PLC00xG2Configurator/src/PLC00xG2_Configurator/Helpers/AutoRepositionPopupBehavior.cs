@@ -23,6 +23,12 @@ namespace PLC00xG2_Configurator.Helpers
         /// </summary>
         private bool isAttachedToWindow;
 
+        /// <summary>
+        /// One generator for every call: generators made in quick succession share a time seed and
+        /// would give the same offset.
+        /// </summary>
+        private readonly Random random = new Random();
+
         protected override void OnAttached()
         {
             base.OnAttached();
@@ -67,9 +73,6 @@ namespace PLC00xG2_Configurator.Helpers
         /// </summary>
         private void UpdatePlacementRectangle()
         {
-            // Create a random offset
-            var random = new Random();
-
             // In order to make the custom popup really re-evaluate its position,
             // we create a random decimal based offset so that the popup position actually changes
             AssociatedObject.PlacementRectangle = new Rect(new Point(random.NextDouble() / 1000, 0), new Size(7, 25));

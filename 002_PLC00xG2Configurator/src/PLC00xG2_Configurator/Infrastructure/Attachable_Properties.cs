@@ -14,9 +14,9 @@ namespace PLC00xG2_Configurator.Infrastructure
         public static readonly DependencyProperty DefaultFocusedElementProperty =
             DependencyProperty.RegisterAttached("DefaultFocusedElement", typeof(IInputElement), typeof(Attachable_Properties), new FrameworkPropertyMetadata(null, DefaultFocusedElementProperty_Changed));
 
-        public static bool GetDefaultFocusedElement(DependencyObject obj)
+        public static IInputElement GetDefaultFocusedElement(DependencyObject obj)
         {
-            return (bool)obj.GetValue(DefaultFocusedElementProperty);
+            return (IInputElement)obj.GetValue(DefaultFocusedElementProperty);
         }
 
         public static void SetDefaultFocusedElement(DependencyObject obj, IInputElement value)
@@ -46,9 +46,9 @@ namespace PLC00xG2_Configurator.Infrastructure
 
         public static readonly DependencyProperty FocusedElementProperty = DependencyProperty.RegisterAttached("FocusedElement", typeof(IInputElement), typeof(Attachable_Properties), new FrameworkPropertyMetadata(null, FocusedElementProperty_Changed));
 
-        public static bool GetFocusedElement(DependencyObject obj)
+        public static IInputElement GetFocusedElement(DependencyObject obj)
         {
-            return (bool)obj.GetValue(FocusedElementProperty);
+            return (IInputElement)obj.GetValue(FocusedElementProperty);
         }
 
         public static void SetFocusedElement(DependencyObject obj, IInputElement value)

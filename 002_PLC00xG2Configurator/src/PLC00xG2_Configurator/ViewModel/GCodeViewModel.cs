@@ -108,12 +108,11 @@ namespace PLC00xG2_Configurator.ViewModel
                         Axis = match.Groups[2].Value;
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_5, Axis), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // An axis that is empty or differs from Settings.DefaultAxis is replaced
-                        // by the default and written straight back to the device. The backing
-                        // field is set directly, so Axis raises no property change and the screen
-                        // keeps showing the value the device reported.
+                        // by the default, shown on the screen and written straight back to the
+                        // device.
                         if (String.IsNullOrEmpty(Axis) || !Axis.Equals(Settings.DefaultAxis))
                         {
-                            _axis = Settings.DefaultAxis;
+                            Axis = Settings.DefaultAxis;
                             // This runs on whatever thread delivered the reply and blocks it for
                             // Settings.WriteDelay.
                             WriteMotionSettingsToDevice();
