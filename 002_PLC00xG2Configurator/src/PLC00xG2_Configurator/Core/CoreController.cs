@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DeviceConfigurator.Controls;
 using PLC00xG2_Configurator.Models;
 using PLC00xG2_Configurator.ViewModels;
 using PlcConfigurator;
@@ -62,12 +63,9 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseDeviceConnected(DevDescr d)
     {
-      // The handler field is read once, so another thread removing the last handler cannot make
-      // the call get null.
-      EventHandler<TEventArgs<DevDescr>> handler = this.deviceConnected;
-      if (handler == null)
-        return;
-      handler((object) this, new TEventArgs<DevDescr>(d));
+      // Raise reads the handler field once, so another thread removing the last handler cannot
+      // make the call get null.
+      this.deviceConnected.Raise((object) this, new TEventArgs<DevDescr>(d));
     }
 
     public void AddPlcDeviceLostHandler(EventHandler<TEventArgs<DevDescr>> value)
@@ -98,10 +96,7 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseDeviceDisconnected(DevDescr d)
     {
-      EventHandler<TEventArgs<DevDescr>> handler = this.deviceDisconnected;
-      if (handler == null)
-        return;
-      handler((object) this, new TEventArgs<DevDescr>(d));
+      this.deviceDisconnected.Raise((object) this, new TEventArgs<DevDescr>(d));
     }
 
     public void BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(EventHandler<TEventArgs<ControlAction>> value)
@@ -132,10 +127,7 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseControlActionUpdated(ControlAction d)
     {
-      EventHandler<TEventArgs<ControlAction>> handler = this.controlActionUpdated;
-      if (handler == null)
-        return;
-      handler((object) this, new TEventArgs<ControlAction>(d));
+      this.controlActionUpdated.Raise((object) this, new TEventArgs<ControlAction>(d));
     }
 
     public EventHandler<TEventArgs<ControlAction>> KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA() => this.controlActionDone;
