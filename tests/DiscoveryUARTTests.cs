@@ -10,7 +10,7 @@ namespace ZennoRix.Devices.Tests
     public class DiscoveryUARTTests
     {
         [Fact]
-        public void D1_SearchFindsDeviceInBootloader()
+        public void SearchFindsDeviceInBootloader()
         {
             using (PtyPair pair = new PtyPair("bootloader", 12, 0x0C345678, "1.2.3.4"))
             {
@@ -26,7 +26,7 @@ namespace ZennoRix.Devices.Tests
         }
 
         [Fact]
-        public void D2_SearchFindsDeviceWithTextFirmware()
+        public void SearchFindsDeviceWithTextFirmware()
         {
             using (PtyPair pair = new PtyPair("text", 23, 0x170000A5, "2.10.0.7"))
             {
@@ -41,7 +41,7 @@ namespace ZennoRix.Devices.Tests
         }
 
         [Fact]
-        public void D3_SearchBinaryFindsDevice()
+        public void SearchBinaryFindsDevice()
         {
             using (PtyPair pair = new PtyPair("binary", 12, 0x0C00BEEF, "3.1.4.1"))
             {
