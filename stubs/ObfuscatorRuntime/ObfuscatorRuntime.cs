@@ -58,7 +58,7 @@ namespace PLC00xG2_Configurator.Runtime
     }
 }
 
-namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
+namespace PLC00xG2_Configurator.Helpers
 {
     internal partial class UiHelper
     {

@@ -21,7 +21,7 @@ using PLC00xG2_Configurator.Common;
 using System.Diagnostics.CodeAnalysis;
 using LogLevel = PLC00xG2_Configurator.Logging.Logger.LogLevel;
 using Settings = PLC00xG2_Configurator.Common.Constants;
-using Utils = HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG.UiHelper;
+using Utils = PLC00xG2_Configurator.Helpers.UiHelper;
 
 namespace PLC00xG2_Configurator.ViewModel
 {

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using FocusHelper = PLC00xG2_Configurator.Infrastructure.Attachable_Properties;
-using TextBoxHelper = HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG.UiHelper;
+using TextBoxHelper = PLC00xG2_Configurator.Helpers.UiHelper;
 using NLog;
 using PLC00xG2_Configurator.View;
 

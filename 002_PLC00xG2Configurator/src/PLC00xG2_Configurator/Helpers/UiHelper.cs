@@ -1,4 +1,4 @@
-namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
+namespace PLC00xG2_Configurator.Helpers
 {
     using System;
     using System.Globalization;
@@ -17,7 +17,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 	    {
 		    UiHelper.BackgroundInvocation o = new UiHelper.BackgroundInvocation();
 		    o.lockObject = lockObject;
-		    o.method = (Action)action;
+		    o.method = action;
 		    // LongRunning asks the scheduler for a dedicated thread so that long device work does
 		    // not tie up pool threads. Exceptions stay inside the task and are not observed here.
 		    Task.Factory.StartNew(new Action(o.Run), TaskCreationOptions.LongRunning);
@@ -30,7 +30,7 @@ namespace HEONHKAECIBIHKODBBJHDLNDMNGGJKOPGBIG
 	    {
 		    UiHelper.DispatcherInvocation o = new UiHelper.DispatcherInvocation();
 		    o.lockObject = lockObject;
-		    o.method = (Action)action;
+		    o.method = action;
 		    Application application = Application.Current;
 		    // Without an application or dispatcher, the action runs synchronously on the calling
 		    // thread and lockObject is not taken.
