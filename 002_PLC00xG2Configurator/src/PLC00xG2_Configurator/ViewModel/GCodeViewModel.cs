@@ -20,8 +20,6 @@ using PLC00xG2_Configurator.Helpers;
 using PLC00xG2_Configurator.Common;
 using System.Diagnostics.CodeAnalysis;
 using LogLevel = PLC00xG2_Configurator.Logging.Logger.LogLevel;
-using Settings = PLC00xG2_Configurator.Common.Constants;
-using Utils = PLC00xG2_Configurator.Helpers.UiHelper;
 
 namespace PLC00xG2_Configurator.ViewModel
 {
@@ -70,9 +68,9 @@ namespace PLC00xG2_Configurator.ViewModel
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Group 2 holds the numeric value; if it cannot be parsed,
-                        // Settings.MinStepsPer is used, so a bad reply sets the minimum rather
+                        // Constants.MinStepsPer is used, so a bad reply sets the minimum rather
                         // than keeping the old value.
-                        StepsPer = Utils.ParseInt(match.Groups[2].Value, Settings.MinStepsPer);
+                        StepsPer = UiHelper.ParseInt(match.Groups[2].Value, Constants.MinStepsPer);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_10, _stepsPer), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -83,8 +81,8 @@ namespace PLC00xG2_Configurator.ViewModel
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_11, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Same fallback rule as steps: an unparsable value becomes
-                        // Settings.MinVelocity.
-                        Velocity = Utils.ParseInt(match.Groups[2].Value, Settings.MinVelocity);
+                        // Constants.MinVelocity.
+                        Velocity = UiHelper.ParseInt(match.Groups[2].Value, Constants.MinVelocity);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_12, _velocity), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -94,8 +92,8 @@ namespace PLC00xG2_Configurator.ViewModel
                     foreach (Match match in readGCodeStringMatches)
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_3, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-                        // An unparsable value becomes Settings.MinAccel.
-                        Accel = Utils.ParseInt(match.Groups[2].Value, Settings.MinAccel);
+                        // An unparsable value becomes Constants.MinAccel.
+                        Accel = UiHelper.ParseInt(match.Groups[2].Value, Constants.MinAccel);
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_13, _accel), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
@@ -107,16 +105,16 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_4, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         Axis = match.Groups[2].Value;
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_5, Axis), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-                        // An axis that is empty or differs from Settings.DefaultAxis is replaced
+                        // An axis that is empty or differs from Constants.DefaultAxis is replaced
                         // by the default, shown on the screen and written straight back to the
                         // device.
-                        if (String.IsNullOrEmpty(Axis) || !Axis.Equals(Settings.DefaultAxis))
+                        if (String.IsNullOrEmpty(Axis) || !Axis.Equals(Constants.DefaultAxis))
                         {
-                            Axis = Settings.DefaultAxis;
+                            Axis = Constants.DefaultAxis;
                             // This runs on whatever thread delivered the reply and blocks it for
-                            // Settings.WriteDelay.
+                            // Constants.WriteDelay.
                             WriteMotionSettingsToDevice();
-                            Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_14, Settings.DefaultAxis), LogLevel.Warning, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
+                            Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_14, Constants.DefaultAxis), LogLevel.Warning, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         }
                     }
                 }
@@ -130,9 +128,9 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_6, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Group 1 is the line number. An unparsable number becomes -1, which falls
                         // outside the valid range and is only logged as invalid.
-                        index = Utils.ParseInt(match.Groups[1].Value, -1);
+                        index = UiHelper.ParseInt(match.Groups[1].Value, -1);
 
-                        if ((index >= Settings.MinValueOfONSetting) && (index <= Settings.MaxValueOfONSetting))
+                        if ((index >= Constants.MinValueOfONSetting) && (index <= Constants.MaxValueOfONSetting))
                         {
                             line = match.Groups[2].Value;
 
@@ -163,7 +161,7 @@ namespace PLC00xG2_Configurator.ViewModel
                             }
 
                             //if index number is the last index, strip the index marker from the string and flag for it!!
-                            if (index == Settings.MaxValueOfONSetting)
+                            if (index == Constants.MaxValueOfONSetting)
                             {
                                 _indexOfCurrentLine25OfInnLoop = true;
                                 line = Regex.Replace(line, Properties.Resources.GCodeViewModel_HandleControlUpdated_8, String.Empty);
@@ -180,7 +178,7 @@ namespace PLC00xG2_Configurator.ViewModel
 
                             //update DeviceGCodeStrings
                             StringBuilder workArea = new StringBuilder();
-                            for (var i = Settings.MinValueOfONSetting; i <= Settings.MaxValueOfONSetting; ++i)
+                            for (var i = Constants.MinValueOfONSetting; i <= Constants.MaxValueOfONSetting; ++i)
                             {
                                 if (_deviceGCodeStringList.ContainsKey(i))
                                 {
@@ -199,7 +197,7 @@ namespace PLC00xG2_Configurator.ViewModel
                             if (_indexOfCurrentLine25OfInnLoop && OnLostItemsSet.Count > 0)
                             {
                                 //stuff for reading lost items of Onxx
-                                Utils.RunInBackground(() => ReadAllItemsOfONSettingAgain(), null);
+                                UiHelper.RunInBackground(() => ReadAllItemsOfONSettingAgain(), null);
                             }
                         }
                         else
@@ -243,8 +241,8 @@ namespace PLC00xG2_Configurator.ViewModel
         private int _accel;
         private string _axis;
         /// <summary>
-        /// Device program lines keyed by line number, from Settings.MinValueOfONSetting to
-        /// Settings.MaxValueOfONSetting.
+        /// Device program lines keyed by line number, from Constants.MinValueOfONSetting to
+        /// Constants.MaxValueOfONSetting.
         /// </summary>
         private readonly Dictionary<int, string> _deviceGCodeStringList;
         private bool _indexOfCurrentLine25OfInnLoop = false;
@@ -454,12 +452,12 @@ namespace PLC00xG2_Configurator.ViewModel
         private void WriteMotionSettingsToDevice()
         {
             // Steps, velocity, acceleration and axis, as WriteMotionSettingsOnLostFocus passes them.
-            string cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel, _axis);
+            string cmdString = String.Format(Constants.MessageSchema()[DeviceCommands.WriteMotionSettings], _stepsPer, _velocity, _accel, _axis);
             Logger.LogAndShowOnStatusBar(Properties.Resources.GCodeViewModel_WriteMotionSettingsToDevice_ + cmdString, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
             RaiseControlActionDone(new ControlAction(cmdString));
             // Sleeps on the calling thread, which may be the UI thread when the command is run
             // from a button.
-            Thread.Sleep(Settings.WriteDelay);
+            Thread.Sleep(Constants.WriteDelay);
         }
 
         private void ReadGCodeFromDevice()
@@ -472,22 +470,22 @@ namespace PLC00xG2_Configurator.ViewModel
             _index = 0;
             _indexOfCurrentLine25OfInnLoop = false;
             DeviceGCodeStrings = string.Empty;
-            Utils.RunInBackground(() => ReadAllGCodeItemsFromDevice(), null);
+            UiHelper.RunInBackground(() => ReadAllGCodeItemsFromDevice(), null);
 
         }
 
         private void ReadSpecificGCodeStringFromDevice(int index)
         {
-            var cmdString = String.Format(Settings.MessageSchema()[DeviceCommands.ReadGCodeString], index);
+            var cmdString = String.Format(Constants.MessageSchema()[DeviceCommands.ReadGCodeString], index);
             RaiseControlActionDone(new ControlAction(cmdString));
         }
 
         private void ReadMotionSettingsFromDevice()
         {
             Logger.LogAndShowOnStatusBar(Properties.Resources.GCodeViewModel_ReadMotionSettingsFromDevice_, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-            RaiseControlActionDone(new ControlAction(Settings.MessageSchema()[DeviceCommands.ReadMotionSettings]));
-            // Blocks the calling thread for Settings.ReadDelay after sending.
-            Thread.Sleep(Settings.ReadDelay);
+            RaiseControlActionDone(new ControlAction(Constants.MessageSchema()[DeviceCommands.ReadMotionSettings]));
+            // Blocks the calling thread for Constants.ReadDelay after sending.
+            Thread.Sleep(Constants.ReadDelay);
         }
 
         /// <summary>
@@ -496,7 +494,7 @@ namespace PLC00xG2_Configurator.ViewModel
         private void WriteGCodeToDevice()
         {
             Logger.LogAndShowOnStatusBar("[m_strTextOnNow2]=" + EditorGCodeStrings, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-            Utils.RunInBackground(() => WriteGCodeToDevice0(), null);
+            UiHelper.RunInBackground(() => WriteGCodeToDevice0(), null);
         }
 
         private void LoadGCodeFromFile()
@@ -516,7 +514,7 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     // The file is read off the UI thread. The editor text is then set back on the
                     // UI thread inside LoadGCodeFileFromDisk.
-                    Utils.RunInBackground(() =>
+                    UiHelper.RunInBackground(() =>
                     {
                         Logger.LogAndShowOnStatusBar("[_openGCodeFileNameStr]=" + dlg.FileName, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         var success = LoadGCodeFileFromDisk(dlg.FileName);
@@ -538,7 +536,7 @@ namespace PLC00xG2_Configurator.ViewModel
 
             if (result.HasValue && result.Value)
             {
-                Utils.RunInBackground(() =>
+                UiHelper.RunInBackground(() =>
                 {
                     Logger.LogAndShowOnStatusBar("[_openGCodeFileNameStr]=" + dlg.FileName, LogLevel.Debug, "");
                     var success = WriteGCodeToDisk(dlg.FileName);
@@ -567,12 +565,12 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     using (FileStream fileReader = new FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
-                        // Files larger than Settings.BufferSize are refused before anything is
+                        // Files larger than Constants.BufferSize are refused before anything is
                         // read, and the editor keeps its text.
-                        if (fileReader.Length > Settings.BufferSize)
+                        if (fileReader.Length > Constants.BufferSize)
                         {
                             success = false;
-                            Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_LoadGCodeFileFromDisk___size_of_file_to_read_is_1_but_is_expected_to_realize_only_size_was_2_, fileReader.Length, Settings.BufferSize), LogLevel.Warning, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
+                            Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_LoadGCodeFileFromDisk___size_of_file_to_read_is_1_but_is_expected_to_realize_only_size_was_2_, fileReader.Length, Constants.BufferSize), LogLevel.Warning, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                             MessageBox.Show(_resources["Sentence_of_result_that_overwrite_text_on_GCode_editor"] as string
                                             , _resources["Title_of_result_that_overwrite_text_on_GCode_editor"] as string
                                             , MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -600,7 +598,7 @@ namespace PLC00xG2_Configurator.ViewModel
                         }
                         else
                         {
-                            Utils.RunOnUiThread(() => EditorGCodeStrings = textFromFile, null);
+                            UiHelper.RunOnUiThread(() => EditorGCodeStrings = textFromFile, null);
                         }
                     }
                 }
@@ -640,7 +638,7 @@ namespace PLC00xG2_Configurator.ViewModel
 
 
         /// <summary>
-        /// Sends the editor text as exactly Settings.MaxValueOfONSetting numbered lines, starting
+        /// Sends the editor text as exactly Constants.MaxValueOfONSetting numbered lines, starting
         /// at 1. Extra lines are dropped, and missing or empty lines are sent as empty strings so
         /// old device lines are cleared. For example, with 25 slots and 3 editor lines, lines 4 to
         /// 25 are written empty.
@@ -652,14 +650,14 @@ namespace PLC00xG2_Configurator.ViewModel
             {
                 // A null editor text throws here; the catch logs it and the read-back below still
                 // runs.
-                var gCodeStrings = EditorGCodeStrings.Split(Settings.LineSeparators, StringSplitOptions.None);
+                var gCodeStrings = EditorGCodeStrings.Split(Constants.LineSeparators, StringSplitOptions.None);
 
                 if (gCodeStrings != null)
                 {
-                    var filtedStrings = new string[Settings.MaxValueOfONSetting];
-                    Array.Copy(gCodeStrings, 0, filtedStrings, 0, gCodeStrings.Length > Settings.MaxValueOfONSetting ? Settings.MaxValueOfONSetting : gCodeStrings.Length);
+                    var filtedStrings = new string[Constants.MaxValueOfONSetting];
+                    Array.Copy(gCodeStrings, 0, filtedStrings, 0, gCodeStrings.Length > Constants.MaxValueOfONSetting ? Constants.MaxValueOfONSetting : gCodeStrings.Length);
 
-                    for (int i = 0; i < Settings.MaxValueOfONSetting; ++i)
+                    for (int i = 0; i < Constants.MaxValueOfONSetting; ++i)
                     {
                         if (string.IsNullOrEmpty(filtedStrings[i]))
                         {
@@ -675,11 +673,11 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     // Line numbers sent to the device are one-based, while the array is
                     // zero-based.
-                    var action = String.Format(Settings.MessageSchema()[DeviceCommands.WriteGCodeString], (indexOfGcodeStrings + 1), gCodeStrings[indexOfGcodeStrings]);
+                    var action = String.Format(Constants.MessageSchema()[DeviceCommands.WriteGCodeString], (indexOfGcodeStrings + 1), gCodeStrings[indexOfGcodeStrings]);
                     RaiseControlActionDone(new ControlAction(action));
                     // The pause between writes keeps commands from arriving faster than the device
                     // handles them.
-                    Thread.Sleep(Settings.WriteDelay);
+                    Thread.Sleep(Constants.WriteDelay);
                 }
             }
             catch (Exception ex)
@@ -697,11 +695,11 @@ namespace PLC00xG2_Configurator.ViewModel
         {
             // Sends one read request per line number and pauses between them. Replies arrive
             // separately through HandleControlUpdated.
-            for (var index = Settings.MinValueOfONSetting; index <= Settings.MaxValueOfONSetting; ++index)
+            for (var index = Constants.MinValueOfONSetting; index <= Constants.MaxValueOfONSetting; ++index)
             {
                 VSM.DeviceIsBusy = true;
                 ReadSpecificGCodeStringFromDevice(index);
-                Thread.Sleep(Settings.ReadDelay);
+                Thread.Sleep(Constants.ReadDelay);
             }
             VSM.DeviceIsBusy = false;
         }
@@ -723,7 +721,7 @@ namespace PLC00xG2_Configurator.ViewModel
                 {
                     VSM.DeviceIsBusy = true;
                     ReadSpecificGCodeStringFromDevice(index);
-                    Thread.Sleep(Settings.ReadDelay);
+                    Thread.Sleep(Constants.ReadDelay);
                 }
             }
             VSM.DeviceIsBusy = false;
@@ -755,7 +753,7 @@ namespace PLC00xG2_Configurator.ViewModel
         {
             if (MVM.ValidateAndUpdateTextBox(e.Source))
             {
-                var strAction = String.Format(Settings.MessageSchema()[DeviceCommands.WriteMotionSettings]
+                var strAction = String.Format(Constants.MessageSchema()[DeviceCommands.WriteMotionSettings]
                                              , StepsPer, Velocity, Accel, Axis);
 
                 RaiseControlActionDone(new ControlAction(strAction));

@@ -5,8 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using FocusHelper = PLC00xG2_Configurator.Infrastructure.Attachable_Properties;
-using TextBoxHelper = PLC00xG2_Configurator.Helpers.UiHelper;
+using PLC00xG2_Configurator.Infrastructure;
+using PLC00xG2_Configurator.Helpers;
 using NLog;
 using PLC00xG2_Configurator.View;
 
@@ -138,7 +138,7 @@ namespace PLC00xG2_Configurator.ViewModel
             var w = d.Source as Window;
             // Reads the window's default focus element before the null check on w, so this line
             // needs d.Source to be a Window. Activation later falls back to this element.
-            _storedFocus = w.GetValue(FocusHelper.DefaultFocusedElementProperty) as FrameworkElement;
+            _storedFocus = w.GetValue(Attachable_Properties.DefaultFocusedElementProperty) as FrameworkElement;
 
             if (w != null)
             {
@@ -204,7 +204,7 @@ namespace PLC00xG2_Configurator.ViewModel
         }
         void TextBoxValueEnteredExecute(TextBox d)
         {
-            if (!TextBoxHelper.UpdateTextSource(d))
+            if (!UiHelper.UpdateTextSource(d))
             {
                 // Select-all is queued on the dispatcher so it runs after the current key
                 // handling. Run at once, it could be undone by that handling.
@@ -213,9 +213,9 @@ namespace PLC00xG2_Configurator.ViewModel
             else
             {
                 bool focusMoved = false;
-                TextBoxHelper.FocusPreferredElement(d, out focusMoved);
+                UiHelper.FocusPreferredElement(d, out focusMoved);
                 if (!focusMoved)
-                    TextBoxHelper.FocusDefaultElement(d, out focusMoved);
+                    UiHelper.FocusDefaultElement(d, out focusMoved);
             }
         }
         void TextEditorTextChangedExecute(object d)
@@ -231,7 +231,7 @@ namespace PLC00xG2_Configurator.ViewModel
             TextBox tb2 = tb as TextBox;
             if (tb2 != null)
             {
-                if (TextBoxHelper.UpdateTextSource(tb2))
+                if (UiHelper.UpdateTextSource(tb2))
                     return true;
 
                 System.Windows.Data.BindingExpression be =
