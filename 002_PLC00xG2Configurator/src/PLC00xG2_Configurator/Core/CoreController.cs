@@ -15,13 +15,13 @@ namespace PLC00xG2_Configurator.Core
     /// One instance per process, created on first access. Lazy's default mode makes that first
     /// creation thread-safe.
     /// </summary>
-    private static readonly Lazy<CoreController> instance = new Lazy<CoreController>((Func<CoreController>) (() => new CoreController()));
+    private static readonly Lazy<CoreController> instance = new Lazy<CoreController>(() => new CoreController());
     private EventHandler<TEventArgs<DevDescr>> deviceConnected;
     private EventHandler<TEventArgs<DevDescr>> deviceDisconnected;
     private EventHandler<TEventArgs<ControlAction>> controlActionUpdated;
     private EventHandler<TEventArgs<ControlAction>> controlActionDone;
     private bool isStarted;
-    private object portWatcher;
+    private ConnectionService portWatcher;
     private List<UARTDevDescr> devices;
 
     public static CoreController GetInstance() => CoreController.instance.Value;
@@ -42,20 +42,20 @@ namespace PLC00xG2_Configurator.Core
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceConnected, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
     }
 
-    public void DAHAHOAECJPBNDNEAELJOCGJILMHEHHFGGAM(EventHandler<TEventArgs<DevDescr>> value)
+    public void RemovePlcDeviceDetectedHandler(EventHandler<TEventArgs<DevDescr>> value)
     {
       EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceConnected;
       EventHandler<TEventArgs<DevDescr>> comparand;
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceConnected, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
@@ -65,7 +65,7 @@ namespace PLC00xG2_Configurator.Core
     {
       // Raise reads the handler field once, so another thread removing the last handler cannot
       // make the call get null.
-      this.deviceConnected.Raise((object) this, new TEventArgs<DevDescr>(d));
+      this.deviceConnected.Raise(this, new TEventArgs<DevDescr>(d));
     }
 
     public void AddPlcDeviceLostHandler(EventHandler<TEventArgs<DevDescr>> value)
@@ -75,20 +75,20 @@ namespace PLC00xG2_Configurator.Core
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Combine(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceDisconnected, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
     }
 
-    public void FNAHCGNCHBIIAKOICGICMGEDEDJJMKLIGELI(EventHandler<TEventArgs<DevDescr>> value)
+    public void RemovePlcDeviceLostHandler(EventHandler<TEventArgs<DevDescr>> value)
     {
       EventHandler<TEventArgs<DevDescr>> eventHandler = this.deviceDisconnected;
       EventHandler<TEventArgs<DevDescr>> comparand;
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<DevDescr>> eventHandler2 = (EventHandler<TEventArgs<DevDescr>>) Delegate.Remove(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<DevDescr>>>(ref this.deviceDisconnected, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
@@ -96,30 +96,30 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseDeviceDisconnected(DevDescr d)
     {
-      this.deviceDisconnected.Raise((object) this, new TEventArgs<DevDescr>(d));
+      this.deviceDisconnected.Raise(this, new TEventArgs<DevDescr>(d));
     }
 
-    public void BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(EventHandler<TEventArgs<ControlAction>> value)
+    public void AddControlActionUpdatedHandler(EventHandler<TEventArgs<ControlAction>> value)
     {
       EventHandler<TEventArgs<ControlAction>> eventHandler = this.controlActionUpdated;
       EventHandler<TEventArgs<ControlAction>> comparand;
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Combine((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Combine(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<ControlAction>>>(ref this.controlActionUpdated, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
     }
 
-    public void JCPGBGGEIDMOGJMCNJNGMHODILJCNOOPGHHP(EventHandler<TEventArgs<ControlAction>> value)
+    public void RemoveControlActionUpdatedHandler(EventHandler<TEventArgs<ControlAction>> value)
     {
       EventHandler<TEventArgs<ControlAction>> eventHandler = this.controlActionUpdated;
       EventHandler<TEventArgs<ControlAction>> comparand;
       do
       {
         comparand = eventHandler;
-        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Remove((Delegate) comparand, (Delegate) value);
+        EventHandler<TEventArgs<ControlAction>> eventHandler2 = (EventHandler<TEventArgs<ControlAction>>) Delegate.Remove(comparand, value);
         eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<TEventArgs<ControlAction>>>(ref this.controlActionUpdated, eventHandler2, comparand);
       }
       while (eventHandler != comparand);
@@ -127,10 +127,10 @@ namespace PLC00xG2_Configurator.Core
 
     private void RaiseControlActionUpdated(ControlAction d)
     {
-      this.controlActionUpdated.Raise((object) this, new TEventArgs<ControlAction>(d));
+      this.controlActionUpdated.Raise(this, new TEventArgs<ControlAction>(d));
     }
 
-    public EventHandler<TEventArgs<ControlAction>> KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA() => this.controlActionDone;
+    public EventHandler<TEventArgs<ControlAction>> GetControlActionDone() => this.controlActionDone;
 
     private void SetControlActionDone(EventHandler<TEventArgs<ControlAction>> value) => this.controlActionDone = value;
 
@@ -142,7 +142,7 @@ namespace PLC00xG2_Configurator.Core
       // instead of being sent to a closed port.
       if (e == null || this.portWatcher == null)
         return;
-      ((ConnectionService) this.portWatcher).Write(e.Data.SData);
+      this.portWatcher.Write(e.Data.SData);
     }
 
     private void HandleDeviceArrived(object d, TEventArgs<DevDescr> e)
@@ -154,7 +154,7 @@ namespace PLC00xG2_Configurator.Core
       if ((data = e.Data as UARTDevDescr) == null || this.devices.Contains(data))
         return;
       this.devices.Add(data);
-      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8268), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), Beldalio_LogManager.log_level.log_debug, "");
+      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8268), data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName), Beldalio_LogManager.log_level.log_debug, "");
       this.RaiseDeviceConnected(data);
     }
 
@@ -164,14 +164,14 @@ namespace PLC00xG2_Configurator.Core
         return;
       // Ports are matched by exact, case-sensitive string equality with the name the watcher
       // reports. If more than one entry shared a port, only the first would be removed.
-      UARTDevDescr data = this.devices.FirstOrDefault<UARTDevDescr>((Func<UARTDevDescr, bool>) (device => device.PortName.Equals(e.Data)));
+      UARTDevDescr data = this.devices.FirstOrDefault(device => device.PortName.Equals(e.Data));
       if (data == null)
         return;
       // Subscribers are told before the entry is removed, so a handler can still find the device
       // in the list while it reacts.
       this.RaiseDeviceDisconnected(data);
       this.devices.Remove(data);
-      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8338), (object) (data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName)), Beldalio_LogManager.log_level.log_debug, "");
+      Beldalio_LogManager.Log(string.Format(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8338), data.FullDescription + MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(3100) + data.PortName), Beldalio_LogManager.log_level.log_debug, "");
     }
 
     /// <summary>
@@ -189,9 +189,9 @@ namespace PLC00xG2_Configurator.Core
     {
       if (this.isStarted)
         throw new InvalidOperationException(MDKNOLMJIHAOOGKIBPAGIKFJHEMIPPOMFLDL.OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(8404));
-      this.portWatcher = (object) new ConnectionService();
-      ((ConnectionService) this.portWatcher).OnDeviceDiscovered += new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
-      ((ConnectionService) this.portWatcher).OnPortChanged += new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
+      this.portWatcher = new ConnectionService();
+      this.portWatcher.OnDeviceDiscovered += new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
+      this.portWatcher.OnPortChanged += new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
       this.SetControlActionDone(new EventHandler<TEventArgs<ControlAction>>(this.HandleControlActionDone));
       // The list is created after the watcher handlers are attached. An arrival raised
       // synchronously during setup would still see the list as null.
@@ -199,37 +199,37 @@ namespace PLC00xG2_Configurator.Core
       this.isStarted = true;
     }
 
-    public void Activate() => ((ConnectionService) this.portWatcher).InitializeSerialPortService();
+    public void Activate() => this.portWatcher.InitializeSerialPortService();
 
     public void AttachProvider(IControlActionNotifier d)
     {
       if (d == null)
         return;
       // Wires the stored done handler to the given source. If start has not run yet, the getter
-      // returns null and nothing is attached. Detaching through line 191 uses the same stored
-      // delegate, so it removes the one added here.
-      d.ControlActionDone += this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
+      // returns null and nothing is attached. DetachProvider uses the same stored delegate, so
+      // it removes the one added here.
+      d.ControlActionDone += this.GetControlActionDone();
     }
 
-    public void KBOOKNPOFBDHNEABBKCPHNIBCKJPNDFCOOLJ(IControlActionNotifier d)
+    public void DetachProvider(IControlActionNotifier d)
     {
       if (d == null)
         return;
-      d.ControlActionDone -= this.KOOCJCAPOMOCFHOOBIDPLEIEOFBAAFGGPCBA();
+      d.ControlActionDone -= this.GetControlActionDone();
     }
 
     public void AttachListener(IControlActionUpdateHandler d)
     {
       if (d == null)
         return;
-      this.BAFCOJIAGPOGNJPILECHJOMCAAFEFDNAPPKL(d.ControlActionUpdatedEventHandler);
+      this.AddControlActionUpdatedHandler(d.ControlActionUpdatedEventHandler);
     }
 
-    public void DFNCKCBKIHAFFDIFPLJDFMKGPIANMBECBOGC(IControlActionUpdateHandler d)
+    public void DetachListener(IControlActionUpdateHandler d)
     {
       if (d == null)
         return;
-      this.JCPGBGGEIDMOGJMCNJNGMHODILJCNOOPGHHP(d.ControlActionUpdatedEventHandler);
+      this.RemoveControlActionUpdatedHandler(d.ControlActionUpdatedEventHandler);
     }
 
     public bool Connect(UARTDevDescr d)
@@ -240,11 +240,11 @@ namespace PLC00xG2_Configurator.Core
         // A failed connect leaves the data handler unattached, so no ControlAction updates are
         // raised for a device that never opened. A null device returns false without touching the
         // port.
-        flag = ((ConnectionService) this.portWatcher).Connect(d.PortName);
+        flag = this.portWatcher.Connect(d.PortName);
         if (flag)
         {
-          ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
-          ((ConnectionService) this.portWatcher).OnDataReceived += new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+          this.portWatcher.OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+          this.portWatcher.OnDataReceived += new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
         }
       }
       else
@@ -254,8 +254,8 @@ namespace PLC00xG2_Configurator.Core
 
     public void Disconnect()
     {
-      ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
-      ((ConnectionService) this.portWatcher).Disconnect();
+      this.portWatcher.OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+      this.portWatcher.Disconnect();
     }
 
     /// <summary>
@@ -267,15 +267,15 @@ namespace PLC00xG2_Configurator.Core
     {
       if (this.portWatcher != null)
       {
-        ((ConnectionService) this.portWatcher).HaveSerialPortUnregisterEvents();
-        ((ConnectionService) this.portWatcher).Disconnect();
-        ((ConnectionService) this.portWatcher).OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
-        ((ConnectionService) this.portWatcher).OnDeviceDiscovered -= new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
-        ((ConnectionService) this.portWatcher).OnPortChanged -= new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
+        this.portWatcher.HaveSerialPortUnregisterEvents();
+        this.portWatcher.Disconnect();
+        this.portWatcher.OnDataReceived -= new EventHandler<TEventArgs<string>>(this.HandleDataReceived);
+        this.portWatcher.OnDeviceDiscovered -= new EventHandler<TEventArgs<DevDescr>>(this.HandleDeviceArrived);
+        this.portWatcher.OnPortChanged -= new EventHandler<TEventArgs<string>>(this.HandleDeviceRemoved);
         // Clearing the field makes a second call skip the teardown. It also makes
-        // HandleControlActionDone ignore commands that arrive after exit. Calls through line 178,
-        // 213 or 226 after this point would fail on the cast of null.
-        this.portWatcher = (object) null;
+        // HandleControlActionDone ignore commands that arrive after exit. Activate, Connect or
+        // Disconnect called after this point would fail on the null watcher.
+        this.portWatcher = null;
       }
       try
       {
