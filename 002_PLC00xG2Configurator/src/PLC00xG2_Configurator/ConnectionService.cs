@@ -20,7 +20,7 @@ namespace PLC00xG2_Configurator
 
         public event EventHandler<TEventArgs<string>> OnPortChanged;
 
-        object _port;
+        SerialPort _port;
 
         #endregion Properties
 
@@ -101,15 +101,15 @@ namespace PLC00xG2_Configurator
                 // timeout instead of blocking.
                 _port = new SerialPort(pName, 19200, Parity.None, 8, StopBits.One);
                 {
-                    ((SerialPort)_port).Handshake = Handshake.None;
-                    ((SerialPort)_port).ReadTimeout = 500;
-                    ((SerialPort)_port).WriteTimeout = 500;
+                    _port.Handshake = Handshake.None;
+                    _port.ReadTimeout = 500;
+                    _port.WriteTimeout = 500;
                 }
             }
             try
             {
-                ((SerialPort)_port).Open();
-                ((SerialPort)_port).DataReceived += new SerialDataReceivedEventHandler(HandleDataReceived);
+                _port.Open();
+                _port.DataReceived += new SerialDataReceivedEventHandler(HandleDataReceived);
                 ret = true;
 
                 Beldalio_LogManager.Log("Port opened: " + pName, Beldalio_LogManager.log_level.log_info);
@@ -128,13 +128,13 @@ namespace PLC00xG2_Configurator
             // Safe to call more than once: after the first call _port is null and nothing happens.
             if (_port != null)
             {
-                ((SerialPort)_port).DataReceived -= HandleDataReceived;
+                _port.DataReceived -= HandleDataReceived;
                 // Close errors are swallowed so the port is always released and _port cleared.
                 try
                 {
-                    if (((SerialPort)_port).IsOpen)
+                    if (_port.IsOpen)
                     {
-                        ((SerialPort)_port).Close();
+                        _port.Close();
                     }
                 }
                 catch
@@ -160,9 +160,9 @@ namespace PLC00xG2_Configurator
                 return;
             }
 
-            if (!((SerialPort)_port).IsOpen)
+            if (!_port.IsOpen)
             {
-                Beldalio_LogManager.Log(string.Format("Serial port {0} is closed", ((SerialPort)_port).PortName), Beldalio_LogManager.log_level.log_warning);
+                Beldalio_LogManager.Log(string.Format("Serial port {0} is closed", _port.PortName), Beldalio_LogManager.log_level.log_warning);
                 return;
             }
 
@@ -171,7 +171,7 @@ namespace PLC00xG2_Configurator
                 // Serializes writes from different threads on the same port object.
                 lock (_port)
                 {
-                    ((SerialPort)_port).Write(data);
+                    _port.Write(data);
                 }
             }
             catch (IOException ex)
@@ -179,7 +179,7 @@ namespace PLC00xG2_Configurator
                 Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.log_warning);
                 // A failed write is reported as a port change so listeners can treat the port as
                 // gone.
-                RaisePortChanged(((SerialPort)_port).PortName);
+                RaisePortChanged(_port.PortName);
             }
 
             // Logged even when the write failed and was handled above.
@@ -242,14 +242,14 @@ namespace PLC00xG2_Configurator
             Beldalio_LogManager.Log("Bytes received: " + s.Length, Beldalio_LogManager.log_level.log_info);
             Beldalio_LogManager.Log("Data received: " + s, Beldalio_LogManager.log_level.log_debug);
 
-            RaiseCanICharacter(s);
+            RaiseDataReceived(s);
         }
 
         #endregion Handlers
 
         #region Events
 
-        protected void RaiseCanICharacter(string d)
+        protected void RaiseDataReceived(string d)
         {
             EventHandler<TEventArgs<string>> handler = OnDataReceived;
             if (handler != null) handler(this, new TEventArgs<string>(d));
