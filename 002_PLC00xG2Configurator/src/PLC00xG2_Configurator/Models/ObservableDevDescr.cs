@@ -34,7 +34,7 @@ namespace PLC00xG2_Configurator.Models
             {
                 // Combines media type and port name into one display string, joined by a separator
                 // from the lookup table.
-                return this.MediaType + Cryptogramm(3100) + this.PortName;
+                return this.MediaType + GetString(3100) + this.PortName;
             }
         }
 
@@ -42,7 +42,7 @@ namespace PLC00xG2_Configurator.Models
         {
             get
             {
-                return Cryptogramm(5452);
+                return GetString(5452);
             }
         }
 
@@ -63,14 +63,14 @@ namespace PLC00xG2_Configurator.Models
                     return;
                 }
                 isConnected = value;
-                this.RaisePropertyChanged(Cryptogramm(5632));
+                this.RaisePropertyChanged(GetString(5632));
             }
         }
 
         /// <summary>
         /// Resolves display and property-name strings by numeric id at runtime.
         /// </summary>
-        private static string Cryptogramm(int id)
+        private static string GetString(int id)
         {
             return (string)OBFMIKMJHHLBMPKGNFOFNCICLKNEKPMBHPBE.DNAHBJHLODABAAGAOBNAGFHGEJPDNLFCAIFG(id);
         }
