@@ -60,9 +60,9 @@ namespace PLC00xG2_Configurator.Properties {
         /// <summary>
         ///   Looks up a localized string similar to (STEPS)=(\d+)\r?\n.
         /// </summary>
-        internal static string GCodeViewModel__regEx_readGCodeString {
+        internal static string GCodeViewModel__regExReadMotionSettingsSteps {
             get {
-                return ResourceManager.GetString("GCodeViewModel__regEx_readGCodeString", resourceCulture);
+                return ResourceManager.GetString("GCodeViewModel__regExReadMotionSettingsSteps", resourceCulture);
             }
         }
         

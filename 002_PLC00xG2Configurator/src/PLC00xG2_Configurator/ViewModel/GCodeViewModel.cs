@@ -61,10 +61,10 @@ namespace PLC00xG2_Configurator.ViewModel
             // Parse and translate control responses to UI updates
             try
             {
-                var readGCodeStringMatches = _regEx_readGCodeString.Matches(action);
-                if (readGCodeStringMatches.Count > 0)
+                var matches = _regExReadMotionSettingsSteps.Matches(action);
+                if (matches.Count > 0)
                 {
-                    foreach (Match match in readGCodeStringMatches)
+                    foreach (Match match in matches)
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Group 2 holds the numeric value; if it cannot be parsed,
@@ -74,10 +74,10 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_10, _stepsPer), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
-                readGCodeStringMatches = _regExReadMotionSettingsVel.Matches(action);
-                if (readGCodeStringMatches.Count > 0)
+                matches = _regExReadMotionSettingsVel.Matches(action);
+                if (matches.Count > 0)
                 {
-                    foreach (Match match in readGCodeStringMatches)
+                    foreach (Match match in matches)
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_11, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // Same fallback rule as steps: an unparsable value becomes
@@ -86,10 +86,10 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_12, _velocity), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
-                readGCodeStringMatches = _regExReadMotionSettingsAccel.Matches(action);
-                if (readGCodeStringMatches.Count > 0)
+                matches = _regExReadMotionSettingsAccel.Matches(action);
+                if (matches.Count > 0)
                 {
-                    foreach (Match match in readGCodeStringMatches)
+                    foreach (Match match in matches)
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_3, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         // An unparsable value becomes Constants.MinAccel.
@@ -97,10 +97,10 @@ namespace PLC00xG2_Configurator.ViewModel
                         Logger.LogAndShowOnStatusBar(string.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_13, _accel), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                     }
                 }
-                readGCodeStringMatches = _regExReadMotionSettingsAxis.Matches(action);
-                if (readGCodeStringMatches.Count > 0)
+                matches = _regExReadMotionSettingsAxis.Matches(action);
+                if (matches.Count > 0)
                 {
-                    foreach (Match match in readGCodeStringMatches)
+                    foreach (Match match in matches)
                     {
                         Logger.LogAndShowOnStatusBar(String.Format(Properties.Resources.GCodeViewModel_HandleControlUpdated_4, match.Value), LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
                         Axis = match.Groups[2].Value;
@@ -118,10 +118,10 @@ namespace PLC00xG2_Configurator.ViewModel
                         }
                     }
                 }
-                readGCodeStringMatches = _regExReadGCodeIndex.Matches(action);
-                if (readGCodeStringMatches.Count > 0)
+                matches = _regExReadGCodeIndex.Matches(action);
+                if (matches.Count > 0)
                 {
-                    foreach (Match match in readGCodeStringMatches)
+                    foreach (Match match in matches)
                     {
                         int index;
                         string line;
@@ -163,12 +163,12 @@ namespace PLC00xG2_Configurator.ViewModel
                             //if index number is the last index, strip the index marker from the string and flag for it!!
                             if (index == Constants.MaxValueOfONSetting)
                             {
-                                _indexOfCurrentLine25OfInnLoop = true;
+                                _lastLineReceived = true;
                                 line = Regex.Replace(line, Properties.Resources.GCodeViewModel_HandleControlUpdated_8, String.Empty);
                             }
                             else
                             {
-                                _indexOfCurrentLine25OfInnLoop = false;
+                                _lastLineReceived = false;
                             }
 
                             // A later reply for the same number overwrites the stored text. _index
@@ -194,7 +194,7 @@ namespace PLC00xG2_Configurator.ViewModel
                             // Re-reading starts only when the last line arrives. If the last
                             // line's reply is itself lost, pending lost lines are not requested
                             // again.
-                            if (_indexOfCurrentLine25OfInnLoop && OnLostItemsSet.Count > 0)
+                            if (_lastLineReceived && OnLostItemsSet.Count > 0)
                             {
                                 //stuff for reading lost items of Onxx
                                 UiHelper.RunInBackground(() => ReadAllItemsOfONSettingAgain(), null);
@@ -223,7 +223,7 @@ namespace PLC00xG2_Configurator.ViewModel
         /// a multi-line reply. Group 2 carries the value; for line replies, group 1 carries the
         /// line number.
         /// </summary>
-        private readonly Regex _regEx_readGCodeString = new Regex(Properties.Resources.GCodeViewModel__regEx_readGCodeString, RegexOptions.Singleline);
+        private readonly Regex _regExReadMotionSettingsSteps = new Regex(Properties.Resources.GCodeViewModel__regExReadMotionSettingsSteps, RegexOptions.Singleline);
         private readonly Regex _regExReadMotionSettingsAccel = new Regex(Properties.Resources.GCodeViewModel__regExReadMotionSettingsAccel, RegexOptions.Singleline);
         private readonly Regex _regExReadMotionSettingsVel = new Regex(Properties.Resources.GCodeViewModel__regExReadMotionSettingsVel, RegexOptions.Singleline);
         private readonly Regex _regExReadMotionSettingsAxis = new Regex(Properties.Resources.GCodeViewModel__regExReadMotionSettingsAxis, RegexOptions.Singleline);
@@ -245,7 +245,7 @@ namespace PLC00xG2_Configurator.ViewModel
         /// Constants.MaxValueOfONSetting.
         /// </summary>
         private readonly Dictionary<int, string> _deviceGCodeStringList;
-        private bool _indexOfCurrentLine25OfInnLoop = false;
+        private bool _lastLineReceived = false;
 
         /// <summary>
         /// Last line number received; 0 before any reply, so the first expected number is 1.
@@ -468,7 +468,7 @@ namespace PLC00xG2_Configurator.ViewModel
             _deviceGCodeStringList.Clear();
             OnLostItemsSet.Clear();
             _index = 0;
-            _indexOfCurrentLine25OfInnLoop = false;
+            _lastLineReceived = false;
             DeviceGCodeStrings = string.Empty;
             UiHelper.RunInBackground(() => ReadAllGCodeItemsFromDevice(), null);
 
@@ -494,7 +494,7 @@ namespace PLC00xG2_Configurator.ViewModel
         private void WriteGCodeToDevice()
         {
             Logger.LogAndShowOnStatusBar("[m_strTextOnNow2]=" + EditorGCodeStrings, LogLevel.Info, Properties.Resources.GCodeViewModel_HandleControlUpdated_2);
-            UiHelper.RunInBackground(() => WriteGCodeToDevice0(), null);
+            UiHelper.RunInBackground(() => WriteAllGCodeItemsToDevice(), null);
         }
 
         private void LoadGCodeFromFile()
@@ -643,7 +643,7 @@ namespace PLC00xG2_Configurator.ViewModel
         /// old device lines are cleared. For example, with 25 slots and 3 editor lines, lines 4 to
         /// 25 are written empty.
         /// </summary>
-        private void WriteGCodeToDevice0()
+        private void WriteAllGCodeItemsToDevice()
         {
             VSM.DeviceIsBusy = true;
             try
