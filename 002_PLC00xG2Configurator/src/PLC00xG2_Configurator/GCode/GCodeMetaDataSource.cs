@@ -11,7 +11,7 @@ namespace PLC00xG2_Configurator.GCode
         /// <summary>
         /// Every known G number: G1, and G47, the one PLC002 allows.
         /// </summary>
-        public static List<int> GetNoConditionalFunctionsCodeNumbers()
+        public static List<int> GetKnownGCodeNumbers()
         {
             return new List<int> { 1, 47 };
         }
@@ -19,7 +19,7 @@ namespace PLC00xG2_Configurator.GCode
         /// <summary>
         /// G numbers that take the flag R: none of the known ones.
         /// </summary>
-        public static List<int> GetCanNeverHaveConditionalFunctionsCodenumbers()
+        public static List<int> GetFlagGCodeNumbers()
         {
             return new List<int>();
         }
@@ -27,7 +27,7 @@ namespace PLC00xG2_Configurator.GCode
         /// <summary>
         /// G numbers that take a loop count L.
         /// </summary>
-        public static List<int> GetIgnoreInFollowsConstraintList()
+        public static List<int> GetLoopGCodeNumbers()
         {
             return new List<int> { 1 };
         }
@@ -35,7 +35,7 @@ namespace PLC00xG2_Configurator.GCode
         /// <summary>
         /// G numbers that take a program number P.
         /// </summary>
-        public static List<int> GetIgnoreInsValRefList()
+        public static List<int> GetProgramGCodeNumbers()
         {
             return new List<int> { 1 };
         }

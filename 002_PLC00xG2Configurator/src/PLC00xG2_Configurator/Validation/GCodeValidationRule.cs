@@ -15,10 +15,10 @@ namespace PLC00xG2_Configurator.Validation
     {
         private ResourceDictionary errorMessages;
 
-        private readonly List<Int32> ignoreInHasConditionalFunctionsList;
-        private readonly List<Int32> canNeverHaveConditionalFunctions;
-        private readonly List<Int32> ignoreInFollowsConstraintList;
-        private readonly List<Int32> ignoreInValRef;
+        private readonly List<Int32> knownGCodeNumbers;
+        private readonly List<Int32> flagGCodeNumbers;
+        private readonly List<Int32> loopGCodeNumbers;
+        private readonly List<Int32> programGCodeNumbers;
 
         DevTypeBindableWrapper _DevTypeWrapper;
         public DevTypeBindableWrapper DevTypeWrapper
@@ -42,10 +42,10 @@ namespace PLC00xG2_Configurator.Validation
             // otherwise construction fails.
             errorMessages = SimpleIoc.Default.GetInstance<ErrorMessages>().GetResourceDictionary();
 
-            ignoreInHasConditionalFunctionsList = GCodeMetaDataSource.GetNoConditionalFunctionsCodeNumbers();
-            canNeverHaveConditionalFunctions = GCodeMetaDataSource.GetCanNeverHaveConditionalFunctionsCodenumbers();
-            ignoreInFollowsConstraintList = GCodeMetaDataSource.GetIgnoreInFollowsConstraintList();
-            ignoreInValRef = GCodeMetaDataSource.GetIgnoreInsValRefList();
+            knownGCodeNumbers = GCodeMetaDataSource.GetKnownGCodeNumbers();
+            flagGCodeNumbers = GCodeMetaDataSource.GetFlagGCodeNumbers();
+            loopGCodeNumbers = GCodeMetaDataSource.GetLoopGCodeNumbers();
+            programGCodeNumbers = GCodeMetaDataSource.GetProgramGCodeNumbers();
         }
 
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo ci)
@@ -109,7 +109,7 @@ namespace PLC00xG2_Configurator.Validation
                         return this.ErrorMessageIteration(i, errorMessages["common.nonValid_p_l_macroCounter"] as string);
 
                     // Only G numbers in this list, loaded in the constructor, are accepted at all.
-                    if (!ignoreInHasConditionalFunctionsList.Contains(gCodeNumber))
+                    if (!knownGCodeNumbers.Contains(gCodeNumber))
                         return this.ErrorMessageIteration(i, errorMessages["common.unknownGCode"] as string);
 
                     // DevTypeWrapper must be set before a G, lbl or sub statement is validated. On
@@ -141,14 +141,14 @@ namespace PLC00xG2_Configurator.Validation
                         {
                             // "R" is only allowed for G numbers in this list and may appear at
                             // most once, which is enforced after the loop.
-                            if (!canNeverHaveConditionalFunctions.Contains(gCodeNumber))
+                            if (!flagGCodeNumbers.Contains(gCodeNumber))
                                 return this.ErrorMessageIteration(i, errorMessages["common.invalidTokenMainFunctionSubprogram"] as string);
 
                             flagCount++;
                         }
                         else if (StartsWithToken(parameter, "P", out parameterValue))
                         {
-                            if (!ignoreInValRef.Contains(gCodeNumber))
+                            if (!programGCodeNumbers.Contains(gCodeNumber))
                                 return this.ErrorMessageIteration(i, errorMessages["common.invalidTokenMainFunctionSubprogram"] as string);
 
                             if (!int.TryParse(parameterValue.Trim(), out parameterNumber))
@@ -167,7 +167,7 @@ namespace PLC00xG2_Configurator.Validation
                         }
                         else if (StartsWithToken(parameter, "L", out parameterValue))
                         {
-                            if (!ignoreInFollowsConstraintList.Contains(gCodeNumber))
+                            if (!loopGCodeNumbers.Contains(gCodeNumber))
                                 return this.ErrorMessageIteration(i, errorMessages["common.invalidTokenMainFunctionSubprogram"] as string);
 
                             if (!int.TryParse(parameterValue.Trim(), out parameterNumber))
