@@ -96,7 +96,7 @@ namespace PLC00xG2_Configurator
         {
             Exception ex = e.Exception;
             // Marks the exception handled so WPF does not end the process; only exceptions that
-            // IsFatal accepts lead to shutdown below.
+            // IsCriticalException accepts lead to shutdown below.
             e.Handled = true;
 
             Beldalio_LogManager.LogException(ex, Beldalio_LogManager.log_level.Error, "Unhandled exception: ");
@@ -107,9 +107,9 @@ namespace PLC00xG2_Configurator
                     Beldalio_LogManager.Log("Shuting down", Beldalio_LogManager.log_level.Error);
                     Shutdown();
                 }
-                catch (Exception exxx)
+                catch (Exception shutdownError)
                 {
-                    Beldalio_LogManager.LogException(exxx, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
+                    Beldalio_LogManager.LogException(shutdownError, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
             }
@@ -128,9 +128,9 @@ namespace PLC00xG2_Configurator
                     Beldalio_LogManager.Log("Shuting down", Beldalio_LogManager.log_level.Error);
                     Shutdown();
                 }
-                catch (Exception exxx)
+                catch (Exception shutdownError)
                 {
-                    Beldalio_LogManager.LogException(exxx, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
+                    Beldalio_LogManager.LogException(shutdownError, Beldalio_LogManager.log_level.log_fatal, "Unhandled exception: ");
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
                 }
             }
