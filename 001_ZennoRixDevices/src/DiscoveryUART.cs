@@ -109,7 +109,7 @@ namespace ZennoRix.Devices
             else
             {
                 bool ok = false;
-                byte[] serial_arr = SerialNumACSIIRequest(a_port_name, oldDeviceBaudRate, out ok);
+                byte[] serial_arr = SerialNumASCIIRequest(a_port_name, oldDeviceBaudRate, out ok);
                 if (ok)
                 {
                     // The first serial byte is the device type. The bytes are reversed so that
@@ -122,7 +122,7 @@ namespace ZennoRix.Devices
                     serial = BitConverter.ToUInt32(serial_arr, 0);
 
                     bool ok_ver = false;
-                    string ver_str = VersionACSIIRequest(a_port_name, oldDeviceBaudRate, out ok_ver);
+                    string ver_str = VersionASCIIRequest(a_port_name, oldDeviceBaudRate, out ok_ver);
                     if (ok_ver)
                     {
                         version = new FlashVer(ver_str);
@@ -199,7 +199,7 @@ namespace ZennoRix.Devices
               
 
         // Читает версию ПО по ASCII протоколу
-        private static string VersionACSIIRequest(string port_name, int device_baudrate, out bool ok)
+        private static string VersionASCIIRequest(string port_name, int device_baudrate, out bool ok)
         {
             string version = "";
             ok = false;
@@ -228,7 +228,7 @@ namespace ZennoRix.Devices
         }
 
         // Читает серийный номер по ASCII протоколу, работает с любой вресий ПО.
-        private static byte[] SerialNumACSIIRequest(string port_name, int device_baudrate, out bool ok) 
+        private static byte[] SerialNumASCIIRequest(string port_name, int device_baudrate, out bool ok) 
         {
             ok = false;
             byte[] serial = new byte[0];
@@ -243,11 +243,10 @@ namespace ZennoRix.Devices
             {
                 int idx = answ.IndexOf("0x");
 
-                int start_idx = (int)idx;     
                 // Needs "0x" plus eight hex digits, which is 10 characters from idx.
-                if (idx != -1 && (int)answ.Length >= start_idx + 10)
+                if (idx != -1 && answ.Length >= idx + 10)
                 {
-                    byte[] serial_arr = StringToByteArray(answ.Substring(start_idx + 2, 8));
+                    byte[] serial_arr = StringToByteArray(answ.Substring(idx + 2, 8));
                     if (serial_arr.Length == 4)
                     {
                         serial = serial_arr;
@@ -387,7 +386,7 @@ namespace ZennoRix.Devices
             {
                 // Checks from the length byte over the number of bytes that byte gives, which
                 // includes the received CRC. Only a result of 0 counts as a valid frame.
-                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, (int)ans[lenCmdOffset]);
+                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, ans[lenCmdOffset]);
 
                 if (crc_calc_value == 0)
                 {
@@ -413,7 +412,7 @@ namespace ZennoRix.Devices
             // Same frame checks as VersionBinaryRequest.
             if (err == RequestError.Ok && ans.Length >= cmdOffset + 1 + 4 && lenCmdOffset + ans[lenCmdOffset] <= ans.Length)
             {
-                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, (int)ans[lenCmdOffset]);
+                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, ans[lenCmdOffset]);
                 if (crc_calc_value == 0)
                 {
                     serial = new byte[4];
@@ -434,7 +433,7 @@ namespace ZennoRix.Devices
             byte[] ans = SyncBinaryRequest(port_name, cmd, out err);
             if (err == RequestError.Ok && ans.Length > syncCmdLen && lenCmdOffset + ans[lenCmdOffset] <= ans.Length)
             {
-                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, (int)ans[lenCmdOffset]);
+                ushort crc_calc_value = crc.CalcCRCITT(ans, lenCmdOffset, ans[lenCmdOffset]);
 
                 // A set command counts as accepted only when the reply echoes the sent frame byte
                 // for byte.
@@ -490,7 +489,7 @@ namespace ZennoRix.Devices
 
             // считаем CRC
             ulong crc_value = crc.crctablefast(arr, lenCmdOffset, arr.Length - syncCmdLen - crc16Len);
-            arr[arr.Length - 2] = (byte)(crc_value >> 8);
+            arr[arr.Length - crc16Len] = (byte)(crc_value >> 8);
             arr[arr.Length - 1] = (byte)(crc_value);
 
             return arr;
